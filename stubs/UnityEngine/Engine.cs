@@ -62,7 +62,12 @@ namespace UnityEngine
         private bool active = true;
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
-        public GameObject(string name, params Type[] types) : this(name, true) { foreach (var t in types) AddComponent(t); }
+        public GameObject(string name, params Type[] types) : this(name, true)
+        {
+            foreach (var t in types)
+                if (typeof(Transform).IsAssignableFrom(t)) components[0] = new RectTransform { gameObject = this };
+                else AddComponent(t);
+        }
         /// <summary>For asset stand-ins: a GameObject kept outside the scene, as a prefab is.</summary>
         internal GameObject(string name, bool scene)
         {
@@ -132,6 +137,17 @@ namespace UnityEngine
             return list.ToArray();
         }
 
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>();
+            go.AddComponent<MeshRenderer>();
+            if (type == PrimitiveType.Cube) go.AddComponent<BoxCollider>();
+            else if (type == PrimitiveType.Sphere) go.AddComponent<SphereCollider>();
+            else if (type == PrimitiveType.Capsule) go.AddComponent<CapsuleCollider>();
+            else go.AddComponent<MeshCollider>();
+            return go;
+        }
         public static GameObject Find(string name) => Engine.objects.FirstOrDefault(g => !g.destroyed && g.name == name && g.activeInHierarchy);
         public static GameObject FindWithTag(string tag) => Engine.objects.FirstOrDefault(g => !g.destroyed && g.tag == tag && g.activeInHierarchy);
         public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.objects.Where(g => !g.destroyed && g.tag == tag && g.activeInHierarchy).ToArray();
