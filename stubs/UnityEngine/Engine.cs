@@ -49,11 +49,7 @@ namespace UnityEngine
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object => Engine.Find<T>(includeInactive).FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => Engine.Find<T>(false).ToArray();
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Engine.Find<T>(includeInactive).ToArray();
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => FindObjectsOfType<T>();
     }
-
-    public enum FindObjectsSortMode { None, InstanceID }
 
     public sealed class GameObject : Object
     {
@@ -151,17 +147,7 @@ namespace UnityEngine
         public static GameObject Find(string name) => Engine.objects.FirstOrDefault(g => !g.destroyed && g.name == name && g.activeInHierarchy);
         public static GameObject FindWithTag(string tag) => Engine.objects.FirstOrDefault(g => !g.destroyed && g.tag == tag && g.activeInHierarchy);
         public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.objects.Where(g => !g.destroyed && g.tag == tag && g.activeInHierarchy).ToArray();
-        public void SendMessage(string method, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var c in components.ToArray())
-            {
-                var m = c.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (m != null) m.Invoke(c, m.GetParameters().Length == 0 ? null : new[] { value });
-            }
-        }
     }
-
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     public class Component : Object
     {
@@ -179,7 +165,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         public T[] GetComponentsInParent<T>() => gameObject.GetComponentsInParent<T>();
-        public void SendMessage(string method, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => gameObject.SendMessage(method, value, options);
     }
 
     public class Behaviour : Component
@@ -205,8 +190,6 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
         public void StopCoroutine(IEnumerator routine) { foreach (var c in Engine.coroutines) if (c.owner == this && c.stack.Contains(routine)) c.done = true; }
         public void StopAllCoroutines() { foreach (var c in Engine.coroutines) if (c.owner == this) c.done = true; }
-        public void Invoke(string method, float time) => StartCoroutine(Engine.InvokeLater(this, method, time));
-        public void CancelInvoke() { }
         public static void print(object message) => Debug.Log(message);
     }
 
@@ -217,10 +200,7 @@ namespace UnityEngine
     public class YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction { internal readonly float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
     public sealed class WaitForSecondsRealtime : YieldInstruction { internal readonly float seconds; public WaitForSecondsRealtime(float seconds) { this.seconds = seconds; } }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
     public sealed class WaitUntil : YieldInstruction { internal readonly Func<bool> predicate; public WaitUntil(Func<bool> predicate) { this.predicate = predicate; } }
-    public sealed class WaitWhile : YieldInstruction { internal readonly Func<bool> predicate; public WaitWhile(Func<bool> predicate) { this.predicate = predicate; } }
 
     public static class Time
     {
@@ -242,8 +222,6 @@ namespace UnityEngine
         public static void LogWarning(object message) => Console.WriteLine(message);
         public static void LogError(object message) => Console.WriteLine(message);
         public static void LogException(Exception e) => Console.WriteLine(e);
-        public static void DrawLine(Vector3 a, Vector3 b, Color color = default, float duration = 0f) { }
-        public static void DrawRay(Vector3 a, Vector3 dir, Color color = default, float duration = 0f) { }
     }
 
     /// <summary>The player loop: the host (example, tests) calls Tick once per frame.</summary>
@@ -347,7 +325,6 @@ namespace UnityEngine
             {
                 case WaitForSeconds _: case WaitForSecondsRealtime _: return Time.time < c.resumeAt;
                 case WaitUntil u: return !u.predicate();
-                case WaitWhile w: return w.predicate();
                 case Coroutine inner: return !inner.done;
                 default: return false;
             }
@@ -370,15 +347,9 @@ namespace UnityEngine
                 c.waiting = y;
                 if (y is WaitForSeconds s) c.resumeAt = Time.time + s.seconds;
                 else if (y is WaitForSecondsRealtime r) c.resumeAt = Time.time + r.seconds;
-                if (Waiting(c) || y == null || y is YieldInstruction) return;
+                return;
             }
             c.done = true;
-        }
-
-        internal static IEnumerator InvokeLater(MonoBehaviour b, string method, float time)
-        {
-            yield return new WaitForSeconds(time);
-            Call(b, method);
         }
 
         internal static IEnumerable<T> Find<T>(bool inactive) where T : Object

@@ -188,19 +188,6 @@ namespace UnityEngine
         public void SetBlendShapeWeight(int i, float w) => weights[i] = w;
         public float GetBlendShapeWeight(int i) => weights.TryGetValue(i, out var w) ? w : 0f;
     }
-    public class LineRenderer : Renderer
-    {
-        private Vector3[] points = new Vector3[0];
-        public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
-        public void SetPosition(int i, Vector3 p) => points[i] = p;
-        public Vector3 GetPosition(int i) => points[i];
-        public float startWidth { get; set; }
-        public float endWidth { get; set; }
-        public Color startColor { get; set; }
-        public Color endColor { get; set; }
-        public bool useWorldSpace { get; set; } = true;
-    }
-
     public enum LightType { Spot, Directional, Point, Area }
     public enum LightShadows { None, Hard, Soft }
     public class Light : Behaviour

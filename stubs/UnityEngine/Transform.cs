@@ -74,7 +74,6 @@ namespace UnityEngine
         public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
         public void Rotate(Vector3 axis, float angle) => localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
-        public void Translate(Vector3 d) => position += rotation * d;
 
         /// <summary>Finds a descendant by name or by a "a/b/c" path.</summary>
         public Transform Find(string n)
@@ -89,6 +88,5 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string n) => Find(n);
     }
 }
