@@ -175,7 +175,7 @@ namespace TrueTerrorInside
             bool nextTaunt = false, debugKill = false, interruptedKill = false;
             // In this else-if chain only the first pressed key counts, in order F3 to F10. Shift
             // picks the alternate taunt.
-            if (kb.f3Key.wasPressedThisFrame) taunt = shift ? PratfallAI.TauntKind.Friending : PratfallAI.TauntKind.Trip;
+            if (kb.f3Key.wasPressedThisFrame) taunt = shift ? PratfallAI.TauntKind.Friend : PratfallAI.TauntKind.Trip;
             else if (kb.f4Key.wasPressedThisFrame) taunt = shift ? PratfallAI.TauntKind.Horn : PratfallAI.TauntKind.Balloon;
             else if (kb.f5Key.wasPressedThisFrame) taunt = shift ? PratfallAI.TauntKind.Applause : PratfallAI.TauntKind.Footsteps;
             else if (kb.f7Key.wasPressedThisFrame)

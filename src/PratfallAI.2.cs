@@ -22,17 +22,6 @@ namespace TrueTerrorInside
 {
     public partial class PratfallAI : TTIMonsterAI
     {
-        /// <summary>
-        /// TauntAllowed matches these names, lower-cased, against the comma-separated config list,
-        /// so renaming a member changes which config text enables it.
-        /// </summary>
-        public enum TauntKind { Footsteps, Laugh, Applause, Closer, Balloon, Flashlight, Horn, Trip, Friend }
-        /// <summary>
-        /// Members are cast to int and compared with currentBehaviourStateIndex, so their order
-        /// decides which index each state means.
-        /// </summary>
-        private enum State { Stalk, Taunt, Kill, Cornered }
-
         // A spot minD..maxD m ahead of the player to string the wire across: a doorway first, then the
         // corridor itself, each checked by WireSpotProblem and required to be reachable.
         private Vector3 FindWireSpot(PlayerControllerB p, Vector3 dir, float minD, float maxD, out Vector3 wdir)

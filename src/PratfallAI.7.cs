@@ -20,6 +20,10 @@ public partial class PratfallAI : TTIMonsterAI
 		public static readonly float[] Claps = new float[2] { 0.3f, 0.9f };
 	}
 
+	/// <summary>
+	/// Members are cast to int and compared with currentBehaviourStateIndex, so their order
+	/// decides which index each state means.
+	/// </summary>
 	public enum State
 	{
 		Stalk,
@@ -30,6 +34,10 @@ public partial class PratfallAI : TTIMonsterAI
 		Stunned
 	}
 
+	/// <summary>
+	/// TauntAllowed matches these names, lower-cased, against the comma-separated config list,
+	/// so renaming a member changes which config text enables it.
+	/// </summary>
 	public enum TauntKind
 	{
 		None,
