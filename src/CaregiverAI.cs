@@ -226,7 +226,7 @@ public class CaregiverAI : TTIMonsterAI
         TriggerClientRpc("scream");
         VoiceClientRpc("scream");
         LoopClientRpc("sob", false);
-        FearClientRpc(C.FearOnScream.Value, 30f);
+        FearClientRpc(C.FearOnScream.Value, 30f, false);
         rampageStart = Time.time;
         if (currentBehaviourStateIndex != (int)State.Rampage)
         {
@@ -287,11 +287,13 @@ public class CaregiverAI : TTIMonsterAI
         Roam(C.RunSpeed.Value * 0.75f, false);
     }
 
+    private void SetState(State s, string why) => SetState((int)s, why);
+
     private void LoopClientRpcIfChanged(string slot)
     {
         if (loopNow == slot) return;
         loopNow = slot;
-        LoopClientRpc(slot);
+        LoopClientRpc(slot, true);
     }
 
     //  hug and kill

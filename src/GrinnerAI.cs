@@ -618,7 +618,7 @@ namespace TrueTerrorInside
             if (dmg > 0) p.DamagePlayer(dmg, hasDamageSFX: true, callRPC: true, causeOfDeath: CauseOfDeath.Mauling, force: push);
             // The push is applied even when Harmless makes the damage 0.
             p.externalForceAutoFade += push;
-            ReportIfKilled(p, CauseOfDeath.Mauling, gibIt: true, pushDir: push);
+            ReportIfKilled(p, CauseOfDeath.Mauling, spawnBody: true, bodyVelocity: push);
             Shake(ScreenShakeType.Big);
             // Reports to the server, which logs the hit, plays the impact sound and ends the
             // charge.
@@ -728,7 +728,7 @@ namespace TrueTerrorInside
                 if (dmg > 0)
                     l.DamagePlayer(dmg, hasDamageSFX: true, callRPC: true, causeOfDeath: CauseOfDeath.Crushing, force: push);
                 l.externalForceAutoFade += push;
-                ReportIfKilled(l, CauseOfDeath.Crushing, gibIt: true, pushDir: push);
+                ReportIfKilled(l, CauseOfDeath.Crushing, spawnBody: true, bodyVelocity: push);
                 Shake(ScreenShakeType.VeryStrong);
             }
             else if (dist <= radius + 10f) Shake(ScreenShakeType.Big);

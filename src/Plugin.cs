@@ -24,7 +24,7 @@ namespace TrueTerrorInside
 #pragma warning disable BepInEx002 // Classes with BepInPlugin attribute must inherit from BaseUnityPlugin
     [BepInPlugin(MyPluginInfo.PLUGIN_GUID, MyPluginInfo.PLUGIN_NAME, MyPluginInfo.PLUGIN_VERSION)]
     [BepInDependency(LethalLib.Plugin.ModGUID)]
-    [BepInDependency("Militus.HungToDry", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(HungToDryCompat.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
         /// <summary>
@@ -105,7 +105,7 @@ namespace TrueTerrorInside
 
             // Null config entries are skipped; each creature that loads is added to Types even
             // when disabled.
-            foreach (var cc in new[] { Cfg.Wick, Cfg.Caregiver, Cfg.Grinner, Cfg.GutterWisp, Cfg.Pratfall })
+            foreach (var cc in new CreatureConfig[] { Cfg.Wick, Cfg.Caregiver, Cfg.Grinner, Cfg.GutterWisp, Cfg.Pratfall })
                 if (cc != null) RegisterCreature(cc);
 
             GameObject spawnRules = new GameObject("TTI_SpawnRules");
@@ -151,7 +151,7 @@ namespace TrueTerrorInside
             // clamp to 0, so -3 means no limit.
             if (name == "Pianist") return Mathf.Max(0, Cfg.MaxAtOnce.Value);
             // Any name other than these five and Pianist ends as null and returns 0, no limit.
-            var c = name == "Wick" ? Cfg.Wick :
+            CreatureConfig? c = name == "Wick" ? Cfg.Wick :
                     name == "Caregiver" ? Cfg.Caregiver :
                     name == "Grinner" ? Cfg.Grinner :
                     name == "GutterWisp" ? Cfg.GutterWisp :

@@ -490,14 +490,14 @@ public class WickAI : TTIMonsterAI
             var dmg = Mathf.Clamp(v!.health - 1, 0, 90);
             Log($"CRUNCH 1 on {Who(v)}: {dmg} damage ({v.health} HP -> {v.health - dmg})");
             CrunchClientRpc(1f);
-            DamagePlayerClientRpc((int)v.playerClientId, dmg, Vector3.zero, 8);
+            DamagePlayerClientRpc((int)v.playerClientId, dmg, Vector3.zero, 8, false);
         }
         if (wrapPhase == 0 && t >= WrapKillAt)
         {
             wrapPhase = 1;
             Log($"CRUNCH 2 / KILL {Who(v!)} inside the wings");
             CrunchClientRpc(1f);
-            KillPlayerClientRpc((int)v!.playerClientId, true, 4, 0);
+            KillPlayerClientRpc((int)v!.playerClientId, true, 4, 0, Vector3.zero);
             WrapKillClientRpc(C.FearOnKill.Value);
         }
         if (wrapPhase >= 1 && t >= WrapKillAt + WrapRecover)

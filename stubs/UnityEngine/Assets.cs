@@ -100,6 +100,7 @@ namespace UnityEngine
                 return array;
             }
             if (type == typeof(string)) return value;
+            if (type == typeof(AnimatorControllerParameter)) return new AnimatorControllerParameter { name = value };
             if (type.IsEnum) return Enum.Parse(type, value);
             if (type == typeof(Vector3))
             {

@@ -6,8 +6,12 @@ using UnityEngine.Audio;
 
 namespace UnityEngine
 {
+    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
+    public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
+
     public sealed class AudioClip : Object
     {
+        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
         private float[] data;
         public int samples { get; private set; }
         public int channels { get; private set; }
@@ -46,6 +50,9 @@ namespace UnityEngine
         public float dopplerLevel { get; set; } = 1f;
         public float time { get; set; }
         public AudioRolloffMode rolloffMode { get; set; }
+        public int priority { get; set; } = 128;
+        public readonly Dictionary<AudioSourceCurveType, AnimationCurve> customCurves = new Dictionary<AudioSourceCurveType, AnimationCurve>();
+        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => customCurves[type] = curve;
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
         public bool isPlaying => clip != null && playStarted >= 0f && (loop || Time.time - playStarted < clip.length / Mathf.Max(0.01f, Mathf.Abs(pitch)));
         public void Play() { playStarted = Time.time; if (clip != null) played.Add(clip); }

@@ -144,6 +144,14 @@ namespace UnityEngine
             set => this = Euler(value);
         }
         public Quaternion normalized { get { float m = Mathf.Sqrt(x * x + y * y + z * z + w * w); return m < 1e-8f ? identity : new Quaternion(x / m, y / m, z / m, w / m); } }
+        /// <summary>The rotation as an angle (0-360 degrees) about an axis.</summary>
+        public void ToAngleAxis(out float angle, out Vector3 axis)
+        {
+            var q = normalized;
+            angle = 2f * Mathf.Acos(Mathf.Clamp(q.w, -1f, 1f)) * Mathf.Rad2Deg;
+            float s = Mathf.Sqrt(Mathf.Max(0f, 1f - q.w * q.w));
+            axis = s < 1e-6f ? Vector3.right : new Vector3(q.x / s, q.y / s, q.z / s);
+        }
         public static Quaternion AngleAxis(float angle, Vector3 axis)
         {
             axis = axis.normalized; float h = angle * Mathf.Deg2Rad * 0.5f, s = Mathf.Sin(h);
@@ -310,7 +318,7 @@ namespace UnityEngine
 
     public struct Keyframe
     {
-        public float time, value;
+        public float time, value, inTangent, outTangent;
         public Keyframe(float time, float value) { this.time = time; this.value = value; }
     }
 
@@ -321,6 +329,7 @@ namespace UnityEngine
         public AnimationCurve(params Keyframe[] keys) { keyList.AddRange(keys); keyList.Sort((a, b) => a.time.CompareTo(b.time)); }
         public Keyframe[] keys => keyList.ToArray();
         public int length => keyList.Count;
+        public int MoveKey(int index, Keyframe key) { keyList[index] = key; return index; }
         public float Evaluate(float t)
         {
             if (keyList.Count == 0) return 0f;

@@ -52,6 +52,9 @@ namespace UnityEngine.AI
         }
     }
 
+    /// <summary>Carves nothing out of the flat navmesh.</summary>
+    public class NavMeshObstacle : Behaviour { }
+
     public class NavMeshAgent : Behaviour
     {
         private Vector3 target;

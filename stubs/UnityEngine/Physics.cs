@@ -14,6 +14,22 @@ namespace UnityEngine
         public bool isTrigger { get; set; }
         public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
     }
+    /// <summary>A player's mover; it moves nothing itself.</summary>
+    public class CharacterController : Collider
+    {
+        public Vector3 velocity { get; set; }
+    }
+
+    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
+
+    public class Rigidbody : Component
+    {
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Vector3 velocity { get; set; }
+        /// <summary>Only an impulse or a velocity change is kept, as velocity (unit mass); nothing moves the body.</summary>
+        public void AddForce(Vector3 force, ForceMode mode) { if (mode == ForceMode.Impulse || mode == ForceMode.VelocityChange) velocity += force; }
+    }
+
     public class BoxCollider : Collider
     {
         public Vector3 center { get; set; }

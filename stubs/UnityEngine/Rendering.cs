@@ -3,6 +3,7 @@
 // them and count what is emitted; nothing is drawn.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -15,6 +16,7 @@ namespace UnityEngine
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
         public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
+        public float SqrDistance(Vector3 p) => (Vector3.Max(min, Vector3.Min(max, p)) - p).sqrMagnitude;
         public void Encapsulate(Vector3 p) { Vector3 lo = Vector3.Min(min, p), hi = Vector3.Max(max, p); center = (lo + hi) * 0.5f; size = hi - lo; }
     }
 
@@ -94,6 +96,8 @@ namespace UnityEngine
     public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp }
+    public class RenderTexture : Texture { }
+
     public class Texture2D : Texture
     {
         private Color[] pixels;
@@ -150,6 +154,7 @@ namespace UnityEngine
         public int blendShapeCount { get; set; }
         public int subMeshCount { get; set; } = 1;
         public string GetBlendShapeName(int i) => "shape" + i;
+        public void RecalculateBounds() { }
     }
 
     public class MeshFilter : Component { public Mesh sharedMesh { get; set; } public Mesh mesh { get => sharedMesh; set => sharedMesh = value; } }
@@ -183,6 +188,8 @@ namespace UnityEngine
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get; set; } = new Transform[0];
         public Transform rootBone { get; set; }
+        /// <summary>The placeholder has no vertices, so the snapshot only takes the shared mesh's bounds.</summary>
+        public void BakeMesh(Mesh mesh) { if (sharedMesh != null) mesh.bounds = sharedMesh.bounds; }
         public Bounds localBounds { get; set; }
         public bool updateWhenOffscreen { get; set; }
         public void SetBlendShapeWeight(int i, float w) => weights[i] = w;
@@ -207,7 +214,11 @@ namespace UnityEngine
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public int cullingMask { get; set; } = -1;
+        public float depth { get; set; }
+        public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
+        public RenderTexture targetTexture { get; set; }
         public static Camera main => Object.FindObjectOfType<Camera>();
+        public static Camera[] allCameras => Object.FindObjectsOfType<Camera>().Where(c => c.enabled).ToArray();
         /// <summary>Perspective projection of a world point: x and y in 0..1 on screen, z the depth.</summary>
         public Vector3 WorldToViewportPoint(Vector3 p)
         {

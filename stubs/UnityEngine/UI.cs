@@ -6,6 +6,22 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
+    /// <summary>A fixed 1920x1080 screen.</summary>
+    public static class Screen
+    {
+        public static int width => 1920;
+        public static int height => 1080;
+    }
+
+    /// <summary>Immediate-mode drawing: OnGUI is never run here, so it keeps its settings and draws nothing.</summary>
+    public static class GUI
+    {
+        public static int depth { get; set; }
+        public static Color color { get; set; } = Color.white;
+        public static void DrawTexture(Rect position, Texture image) { }
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
+    }
+
     public class RectTransform : Transform
     {
         public Vector2 anchorMin { get; set; }
@@ -14,6 +30,16 @@ namespace UnityEngine
         public Vector2 offsetMax { get; set; }
         public Vector2 sizeDelta { get; set; }
         public Vector2 anchoredPosition { get; set; }
+        /// <summary>The size from the parent's rect, the anchors and sizeDelta; the root is a 1920x1080 screen.</summary>
+        public Rect rect
+        {
+            get
+            {
+                Rect p = parent is RectTransform r ? r.rect : new Rect(0f, 0f, Screen.width, Screen.height);
+                float w = p.width * (anchorMax.x - anchorMin.x) + sizeDelta.x, h = p.height * (anchorMax.y - anchorMin.y) + sizeDelta.y;
+                return new Rect(-w * 0.5f, -h * 0.5f, w, h);
+            }
+        }
         public void SetSiblingIndex(int index)
         {
             if (parent == null) return;
@@ -48,7 +74,7 @@ namespace UnityEngine.UI
         public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
     }
-    public class RawImage : Graphic { public Texture texture { get; set; } }
+    public class RawImage : Graphic { public Texture texture { get; set; } public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f); }
     public class Image : Graphic { }
 }
 
