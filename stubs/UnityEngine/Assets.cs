@@ -1,7 +1,7 @@
 // Stand-in for Unity's AssetBundle: reads a plain-text placeholder bundle instead of a built one.
 // Each "asset <Name> <Type>" line starts an asset; "key = value" lines set its fields. A GameObject
 // asset (a prefab, kept out of the scene) nests "+ ComponentType" and "- ChildName" lines by indent,
-// and deeper "key = value" lines apply to the last of them. Values: "@Asset" for another asset, a
+// and deeper "key = value" lines apply to the last of them (a child's own line may set its transform). Values: "@Asset" for another asset, a
 // path ("." is the prefab root, "A/B" a child) for a GameObject or its component of the field's type,
 // commas for arrays and vectors, enum names, numbers and plain text. "#" starts a comment.
 using System;
@@ -87,6 +87,8 @@ namespace UnityEngine
                 var p = t.GetProperty(key, all | BindingFlags.DeclaredOnly);
                 if (p != null && p.CanWrite) { p.SetValue(target, Parse(p.PropertyType, value, at)); return; }
             }
+            // A GameObject's own line may set its transform (localPosition and such).
+            if (target is GameObject g) { Set(g.transform, at, key, value); return; }
             throw new InvalidDataException(target.name + " has no field " + key);
         }
 

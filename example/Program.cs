@@ -1,0 +1,136 @@
+// The start: does the host's part and no more. It lays a round (a facility floor, inside AI nodes,
+// vents and doors, players, scrap and a flashlight), loads the plug-in through the Chainloader
+// stand-in, lands the ship on a moon, spawns the creatures asked for, runs frames while pressing the
+// keys asked for, and prints the plug-in's log, the creatures' states and the players' health.
+//
+//   dotnet run --project example -- [--creatures Pianist,Wick] [--seconds 30] [--moon "85 Rend"]
+//       [--keys 2:F6,4:shift+F3] [--config DIR] [--plugins DIR]
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using GameNetcodeStuff;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+var opt = new Dictionary<string, string>();
+for (int i = 0; i + 1 < args.Length; i += 2) opt[args[i].TrimStart('-')] = args[i + 1];
+string Opt(string key, string def) => opt.TryGetValue(key, out var v) ? v : def;
+string here = AppContext.BaseDirectory;
+string plugins = Opt("plugins", here);
+float seconds = float.Parse(Opt("seconds", "10"), System.Globalization.CultureInfo.InvariantCulture);
+var keys = Opt("keys", "").Split(',', StringSplitOptions.RemoveEmptyEntries)
+    .Select(k => k.Split(':')).Select(k => (at: float.Parse(k[0], System.Globalization.CultureInfo.InvariantCulture), key: k[1])).ToList();
+
+// ---- the round: the facility lies far below the moon's surface, as the host game's does ----
+Engine.Reset();
+const float F = -200f;
+T Host<T>(string name) where T : Component => new GameObject(name).AddComponent<T>();
+var network = Host<GameNetworkManager>("GameNetworkManager");
+var round = Host<StartOfRound>("StartOfRound");
+var rm = Host<RoundManager>("RoundManager");
+Host<HUDManager>("HUDManager");
+Host<TimeOfDay>("TimeOfDay");
+Host<Terminal>("Terminal");
+Transform Point(string name, Vector3 at, string tag = "Untagged")
+{
+    var g = new GameObject(name) { tag = tag };
+    g.transform.position = at;
+    return g.transform;
+}
+var floor = new GameObject("Facility floor").AddComponent<BoxCollider>();
+floor.gameObject.layer = 8;
+floor.transform.position = new Vector3(0f, F - 0.5f, 0f);
+floor.size = new Vector3(200f, 1f, 200f);
+for (int i = 0; i < 8; i++) Point("AINode", new Vector3(-35f + 10f * i, F, i % 2 == 0 ? 15f : -15f), "AINode");
+rm.allEnemyVents = Enumerable.Range(0, 3).Select(i =>
+{
+    var vent = Point("Vent", new Vector3(-30f + 30f * i, F, 25f)).gameObject.AddComponent<EnemyVent>();
+    vent.floorNode = vent.transform;
+    return vent;
+}).ToArray();
+round.elevatorTransform = Point("Ship", new Vector3(0f, 0f, -150f));
+round.propsContainer = round.bloodObjectsContainer = Point("Props", new Vector3(0f, F, 0f));
+rm.spawnedScrapContainer = round.propsContainer;
+rm.mapPropsContainer = round.propsContainer.gameObject;
+foreach (var (id, outside, at) in new[] { (0, true, new Vector3(0f, 0f, -100f)), (0, false, new Vector3(0f, F, -40f)) })
+{
+    var door = Point(outside ? "Main entrance" : "Main exit", at).gameObject.AddComponent<EntranceTeleport>();
+    door.entranceId = id;
+    door.isEntranceToBuilding = outside;
+    door.entrancePoint = door.transform;
+}
+round.allPlayerScripts = Enumerable.Range(0, 2).Select(i =>
+{
+    var p = Point("Player" + i, new Vector3(-5f + 10f * i, F, -30f)).gameObject.AddComponent<PlayerControllerB>();
+    p.playerClientId = (ulong)i;
+    p.playerUsername = "Player" + i;
+    p.isInsideFactory = true;
+    p.gameplayCamera = Point("Camera", Vector3.zero).gameObject.AddComponent<Camera>();
+    p.gameplayCamera.transform.SetParent(p.transform, false);
+    p.gameplayCamera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+    p.playerGlobalHead = p.gameplayCamera.transform;
+    return p;
+}).ToArray();
+round.gameStats.allPlayerStats = round.allPlayerScripts.Select(_ => new PlayerStats()).ToArray();
+network.localPlayerController = round.allPlayerScripts[0];
+var flashlightItem = new Item { itemName = "Flashlight" };
+var flashlight = round.allPlayerScripts[1].gameObject.AddComponent<FlashlightItem>();
+flashlight.itemProperties = flashlightItem;
+flashlight.flashlightBulb = flashlight.gameObject.AddComponent<Light>();
+flashlight.playerHeldBy = round.allPlayerScripts[1];
+flashlight.isHeld = true;
+flashlight.SwitchFlashlight(true);
+round.allPlayerScripts[1].currentlyHeldObjectServer = flashlight;
+var scrap = new Item { itemName = "Large axle", isScrap = true };
+round.allItemsList.itemsList.AddRange(new[] { flashlightItem, scrap });
+for (int i = 0; i < 3; i++)
+{
+    var s = Point("Large axle", new Vector3(-20f + 20f * i, F, 5f)).gameObject.AddComponent<GrabbableObject>();
+    s.itemProperties = scrap;
+    s.scrapValue = 40;
+}
+
+// ---- the load, as BepInEx does it ----
+Chainloader.Load(Opt("config", Path.Combine(Directory.GetCurrentDirectory(), "config")),
+    typeof(LethalLib.Plugin).Assembly.Location, typeof(HungToDry.HungToDryAPI).Assembly.Location,
+    Path.Combine(plugins, "TrueTerrorInside.dll"));
+Engine.Tick(0.05f);
+Console.WriteLine("Registered with LethalLib: " + string.Join(", ", LethalLib.Modules.Enemies.spawnableEnemies.Select(e =>
+    e.enemy.enemyName + " (" + string.Join(" ", e.levelRarities.Where(r => r.Value > 0).Select(r => r.Key.ToString().Replace("Level", "") + "=" + r.Value)) + ")")));
+Console.WriteLine($"Network prefabs: {LethalLib.Modules.NetworkPrefabs.Registered.Count}");
+
+// ---- landing ----
+var level = new SelectableLevel { PlanetName = Opt("moon", "41 Experimentation") };
+rm.currentLevel = level;
+round.inShipPhase = false;
+round.shipHasLanded = true;
+TimeOfDay.Instance.normalizedTimeOfDay = 0.1f;
+Engine.Tick(0.05f);
+Console.WriteLine($"Landed on {level.PlanetName}; enemies here: " + string.Join(", ", level.Enemies.Select(e => e.enemyType.enemyName + " " + e.rarity)));
+foreach (var name in Opt("creatures", "").Split(',', StringSplitOptions.RemoveEmptyEntries))
+{
+    if (!TrueTerrorInside.Plugin.Types.TryGetValue(name, out var type)) { Console.WriteLine("No creature " + name); continue; }
+    var vent = rm.allEnemyVents[rm.SpawnedEnemies.Count % rm.allEnemyVents.Length];
+    rm.SpawnEnemyGameObject(vent.floorNode.position, 0f, -1, type);
+}
+
+// ---- frames: one game minute per second ----
+for (float t = 0f; t < seconds; t = Time.time)
+{
+    foreach (var k in keys.Where(k => k.at <= Time.time && k.at > Time.time - 0.05f))
+        foreach (var part in k.key.Split('+'))
+            Keyboard.current[part == "shift" ? "leftShift" : part == "alt" ? "leftAlt" : part].Set(true);
+    Engine.Tick(0.05f);
+    foreach (var k in keys.Where(k => k.at <= Time.time - 0.05f && k.at > Time.time - 0.1f))
+        foreach (var part in k.key.Split('+'))
+            Keyboard.current[part == "shift" ? "leftShift" : part == "alt" ? "leftAlt" : part].Set(false);
+    TimeOfDay.Instance.normalizedTimeOfDay += 0.05f / (18f * 60f);
+    if (Mathf.FloorToInt(Time.time) != Mathf.FloorToInt(Time.time - 0.05f))
+        Console.WriteLine($"[{Time.time:0}s] " + string.Join("; ", rm.SpawnedEnemies.Where(e => e).Select(e =>
+            $"{e.enemyType.enemyName}#{e.thisEnemyIndex} state {e.currentBehaviourStateIndex}{(e.isEnemyDead ? " dead" : "")} at {e.transform.position}")
+            .Concat(round.allPlayerScripts.Select(p => $"{p.playerUsername} {p.health} HP{(p.isPlayerDead ? " dead (" + p.causeOfDeath + ")" : "")}"))));
+}
+foreach (var p in round.allPlayerScripts)
+    foreach (var note in round.gameStats.allPlayerStats[(int)p.playerClientId].playerNotes) Console.WriteLine($"{p.playerUsername} note: {note}");
