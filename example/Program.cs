@@ -4,7 +4,7 @@
 // keys asked for, and prints the plug-in's log, the creatures' states and the players' health.
 //
 //   dotnet run --project example -- [--creatures Pianist,Wick] [--seconds 30] [--moon "85 Rend"]
-//       [--keys 2:F6,4:shift+F3] [--config DIR] [--plugins DIR]
+//       [--hour 7.8] [--keys 2:F6,4:shift+F3] [--config DIR] [--plugins DIR]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -106,7 +106,7 @@ var level = new SelectableLevel { PlanetName = Opt("moon", "41 Experimentation")
 rm.currentLevel = level;
 round.inShipPhase = false;
 round.shipHasLanded = true;
-TimeOfDay.Instance.normalizedTimeOfDay = 0.1f;
+TimeOfDay.Instance.normalizedTimeOfDay = (float.Parse(Opt("hour", "7.8"), System.Globalization.CultureInfo.InvariantCulture) - 6f) / 18f;
 Engine.Tick(0.05f);
 Console.WriteLine($"Landed on {level.PlanetName}; enemies here: " + string.Join(", ", level.Enemies.Select(e => e.enemyType.enemyName + " " + e.rarity)));
 foreach (var name in Opt("creatures", "").Split(',', StringSplitOptions.RemoveEmptyEntries))
@@ -117,6 +117,7 @@ foreach (var name in Opt("creatures", "").Split(',', StringSplitOptions.RemoveEm
 }
 
 // ---- frames: one game minute per second ----
+var announced = new HashSet<(EnemyVent, float)>();
 for (float t = 0f; t < seconds; t = Time.time)
 {
     foreach (var k in keys.Where(k => k.at <= Time.time && k.at > Time.time - 0.05f))
@@ -127,10 +128,16 @@ for (float t = 0f; t < seconds; t = Time.time)
         foreach (var part in k.key.Split('+'))
             Keyboard.current[part == "shift" ? "leftShift" : part == "alt" ? "leftAlt" : part].Set(false);
     TimeOfDay.Instance.normalizedTimeOfDay += 0.05f / (18f * 60f);
+    foreach (var v in rm.allEnemyVents.Where(v => v.occupied && announced.Add((v, v.spawnTime))))
+        Console.WriteLine($"[{Time.time:0.0}s] the round put a {v.enemyType.enemyName} in the vent at {v.transform.position}");
     if (Mathf.FloorToInt(Time.time) != Mathf.FloorToInt(Time.time - 0.05f))
         Console.WriteLine($"[{Time.time:0}s] " + string.Join("; ", rm.SpawnedEnemies.Where(e => e).Select(e =>
             $"{e.enemyType.enemyName}#{e.thisEnemyIndex} state {e.currentBehaviourStateIndex}{(e.isEnemyDead ? " dead" : "")} at {e.transform.position}")
             .Concat(round.allPlayerScripts.Select(p => $"{p.playerUsername} {p.health} HP{(p.isPlayerDead ? " dead (" + p.causeOfDeath + ")" : "")}"))));
 }
+round.inShipPhase = true;
+round.shipHasLanded = false;
+Engine.Run(1f);
+Console.WriteLine("The ship left the moon and is in orbit.");
 foreach (var p in round.allPlayerScripts)
     foreach (var note in round.gameStats.allPlayerStats[(int)p.playerClientId].playerNotes) Console.WriteLine($"{p.playerUsername} note: {note}");

@@ -1,8 +1,8 @@
 /*
  * The plug-in's own settings (Plugin.Cfg). Creates the tunables file first, then binds the Pianist's
  * keys and the debug keys, and builds the five creature configs. As with the creatures, the
- * Pianist's Enabled and HP and the debug keys go into the plug-in's .cfg; its other values go into
- * the tunables file.
+ * Pianist's Enabled and HP go into the plug-in's .cfg, and so do its global spawn settings (weights,
+ * power, cap) and the debug keys; its other values go into the tunables file.
  */
 namespace TrueTerrorInside.Configuration;
 
@@ -43,10 +43,10 @@ public class PluginConfig
         PianistEnabled = cfg.Bind("Pianist", "Enabled", true,
             "Register the Pianist so it can spawn. The host's setting decides whether it spawns in a lobby.");
         Health = cfg.Bind("Pianist", "HP", 30, "Hit points. The host's value is used.");
-        SpawnWeights = file.Bind("Pianist", "SpawnWeightsPerMoon", SpawnRules.DefaultString("Pianist"),
+        SpawnWeights = cfg.Bind("Pianist", "SpawnWeightsPerMoon", SpawnRules.DefaultString("Pianist"),
             "Spawn weight per moon, Moon=weight, comma-separated; 0 = never there. Missing moons keep the coded default.");
-        PowerLevel = file.Bind("Pianist", "PowerLevel", 3, "Power cost against the moon's indoor power budget.");
-        MaxAtOnce = file.Bind("Pianist", "MaxAtOnce", 1, "Most Pianists inside at the same time (0 = no limit).");
+        PowerLevel = cfg.Bind("Pianist", "PowerLevel", 3, "Power cost against the moon's indoor power budget.");
+        MaxAtOnce = cfg.Bind("Pianist", "MaxAtOnce", 1, "Most Pianists inside at the same time (0 = no limit).");
 
         StalkRange = F("StalkRange", 30f, "Farthest distance (m) of its watch spots.");
         MinPeekDistance = F("MinPeekDistance", 10f, "Closest distance (m) it creeps to while stalking.");

@@ -258,6 +258,8 @@ public class EnemyVent : NetworkBehaviour
     public bool occupied, ventIsOpen;
     public EnemyType enemyType;
     public Transform floorNode;
+    /// <summary>When the enemy waiting in an occupied vent comes out.</summary>
+    public float spawnTime;
     [ClientRpc] public void OpenVentClientRpc() => ventIsOpen = true;
 }
 
@@ -273,7 +275,55 @@ public class RoundManager : NetworkBehaviour
     public GameObject mapPropsContainer;
     public Transform spawnedScrapContainer;
     public bool begunSpawningEnemies, isSpawningEnemies;
+    /// <summary>Seconds between natural spawns, and from a vent being occupied to its enemy coming out.</summary>
+    public float spawnInterval = 20f, ventWait = 10f;
+    private float nextSpawnAt;
     private void Awake() => Instance = this;
+
+    /// <summary>
+    /// Natural spawning while landed: the first landed frame begins it (a new day's counts start at
+    /// 0). While it runs, every spawnInterval an entry of the level is picked by its rarity times its
+    /// type's curve at this time of day (weight 0 is never picked) and put in a free vent, and an
+    /// occupied vent lets its enemy out once its time comes.
+    /// </summary>
+    private void Update()
+    {
+        var round = StartOfRound.Instance;
+        if (currentLevel == null || round == null || round.inShipPhase || !round.shipHasLanded)
+        {
+            begunSpawningEnemies = isSpawningEnemies = false;
+            return;
+        }
+        if (!begunSpawningEnemies)
+        {
+            begunSpawningEnemies = isSpawningEnemies = true;
+            nextSpawnAt = Time.time + spawnInterval;
+            foreach (var e in currentLevel.Enemies) e.enemyType.numberSpawned = 0;
+        }
+        foreach (var v in allEnemyVents)
+            if (v.occupied && Time.time >= v.spawnTime)
+            {
+                v.occupied = false;
+                SpawnEnemyGameObject(v.floorNode.position, v.floorNode.eulerAngles.y, -1, v.enemyType);
+            }
+        if (!isSpawningEnemies || Time.time < nextSpawnAt) return;
+        nextSpawnAt = Time.time + spawnInterval;
+        float t = TimeOfDay.Instance != null ? TimeOfDay.Instance.normalizedTimeOfDay : 0f;
+        var weights = currentLevel.Enemies.Select(e => e.rarity * (e.enemyType.probabilityCurve != null ? e.enemyType.probabilityCurve.Evaluate(t) : 1f)).ToList();
+        var free = allEnemyVents.Where(v => !v.occupied).ToList();
+        float roll = UnityEngine.Random.Range(0f, weights.Sum());
+        if (free.Count == 0 || weights.Sum() <= 0f) return;
+        for (int i = 0; i < weights.Count; i++)
+        {
+            if (weights[i] <= 0f || (roll -= weights[i]) > 0f) continue;
+            var vent = free[UnityEngine.Random.Range(0, free.Count)];
+            vent.enemyType = currentLevel.Enemies[i].enemyType;
+            vent.occupied = true;
+            vent.spawnTime = Time.time + ventWait;
+            vent.enemyType.numberSpawned++;
+            return;
+        }
+    }
 
     /// <summary>The navmesh point nearest the position (on the flat navmesh, the position itself).</summary>
     public Vector3 GetNavMeshPosition(Vector3 pos, NavMeshHit navMeshHit = default, float sampleRadius = 5f, int areaMask = -1) =>
