@@ -232,9 +232,10 @@ namespace UnityEngine
         private static readonly List<(Object obj, float at)> pendingDestroy = new List<(Object, float)>();
         private static readonly List<MonoBehaviour> toStart = new List<MonoBehaviour>();
 
-        /// <summary>Empties the scene and resets the clock.</summary>
+        /// <summary>Empties the scene (what was in it counts as destroyed) and resets the clock.</summary>
         public static void Reset()
         {
+            foreach (var g in objects) { g.destroyed = true; foreach (var c in g.components) c.destroyed = true; }
             objects.Clear(); coroutines.Clear(); pendingDestroy.Clear(); toStart.Clear();
             Time.time = 0f; Time.frameCount = 0;
         }
