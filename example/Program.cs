@@ -75,22 +75,17 @@ round.allPlayerScripts = Enumerable.Range(0, 2).Select(i =>
 }).ToArray();
 round.gameStats.allPlayerStats = round.allPlayerScripts.Select(_ => new PlayerStats()).ToArray();
 network.localPlayerController = round.allPlayerScripts[0];
-var flashlightItem = new Item { itemName = "Flashlight" };
-var flashlight = round.allPlayerScripts[1].gameObject.AddComponent<FlashlightItem>();
-flashlight.itemProperties = flashlightItem;
-flashlight.flashlightBulb = flashlight.gameObject.AddComponent<Light>();
+var items = AssetBundle.LoadFromFile(Path.Combine(here, "hostassets"))!;
+round.allItemsList.itemsList.AddRange(new[] { "Flashlight", "Shovel", "ClownHorn", "LargeAxle" }.Select(n => items.LoadAsset<Item>(n)!));
+var flashlight = UnityEngine.Object.Instantiate(items.LoadAsset<Item>("Flashlight")!.spawnPrefab).GetComponent<FlashlightItem>();
+flashlight.transform.SetParent(round.allPlayerScripts[1].transform, false);
 flashlight.playerHeldBy = round.allPlayerScripts[1];
 flashlight.isHeld = true;
 flashlight.SwitchFlashlight(true);
 round.allPlayerScripts[1].currentlyHeldObjectServer = flashlight;
-var scrap = new Item { itemName = "Large axle", isScrap = true };
-round.allItemsList.itemsList.AddRange(new[] { flashlightItem, scrap });
 for (int i = 0; i < 3; i++)
-{
-    var s = Point("Large axle", new Vector3(-20f + 20f * i, F, 5f)).gameObject.AddComponent<GrabbableObject>();
-    s.itemProperties = scrap;
-    s.scrapValue = 40;
-}
+    UnityEngine.Object.Instantiate(items.LoadAsset<Item>("LargeAxle")!.spawnPrefab, new Vector3(-20f + 20f * i, F, 5f), Quaternion.identity, rm.spawnedScrapContainer);
+UnityEngine.Object.FindObjectOfType<Terminal>().groupCredits = 60;
 
 // ---- the load, as BepInEx does it ----
 Chainloader.Load(Opt("config", Path.Combine(Directory.GetCurrentDirectory(), "config")),
@@ -101,7 +96,10 @@ Console.WriteLine("Registered with LethalLib: " + string.Join(", ", LethalLib.Mo
     e.enemy.enemyName + " (" + string.Join(" ", e.levelRarities.Where(r => r.Value > 0).Select(r => r.Key.ToString().Replace("Level", "") + "=" + r.Value)) + ")")));
 Console.WriteLine($"Network prefabs: {LethalLib.Modules.NetworkPrefabs.Registered.Count}");
 
-// ---- landing ----
+// ---- in orbit for a few seconds, then landing ----
+Engine.Run(4f);
+Console.WriteLine($"In orbit: group credits {UnityEngine.Object.FindObjectOfType<Terminal>().groupCredits}; in the ship: " +
+    string.Join(", ", UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Where(g => g.isInShipRoom).Select(g => g.itemProperties.itemName)));
 var level = new SelectableLevel { PlanetName = Opt("moon", "41 Experimentation") };
 rm.currentLevel = level;
 round.inShipPhase = false;
@@ -116,24 +114,22 @@ foreach (var name in Opt("creatures", "").Split(',', StringSplitOptions.RemoveEm
     rm.SpawnEnemyGameObject(vent.floorNode.position, 0f, -1, type);
 }
 
-// ---- frames: one game minute per second ----
+// ---- frames: one game minute per second; key times count from the landing ----
 var announced = new HashSet<(EnemyVent, float)>();
-for (float t = 0f; t < seconds; t = Time.time)
+string KeyName(string part) => part == "shift" ? "leftShift" : part == "alt" ? "leftAlt" : part.Length == 1 ? "digit" + part : part;
+for (float now = 0f; now < seconds - 0.025f; now += 0.05f)
 {
-    foreach (var k in keys.Where(k => k.at <= Time.time && k.at > Time.time - 0.05f))
-        foreach (var part in k.key.Split('+'))
-            Keyboard.current[part == "shift" ? "leftShift" : part == "alt" ? "leftAlt" : part].Set(true);
+    var pressed = keys.Where(k => k.at <= now + 0.025f && k.at > now - 0.025f).ToList();
+    foreach (var part in pressed.SelectMany(k => k.key.Split('+'))) Keyboard.current[KeyName(part)].Set(true);
     Engine.Tick(0.05f);
-    foreach (var k in keys.Where(k => k.at <= Time.time - 0.05f && k.at > Time.time - 0.1f))
-        foreach (var part in k.key.Split('+'))
-            Keyboard.current[part == "shift" ? "leftShift" : part == "alt" ? "leftAlt" : part].Set(false);
+    foreach (var part in pressed.SelectMany(k => k.key.Split('+'))) Keyboard.current[KeyName(part)].Set(false);
     TimeOfDay.Instance.normalizedTimeOfDay += 0.05f / (18f * 60f);
     foreach (var v in rm.allEnemyVents.Where(v => v.occupied && announced.Add((v, v.spawnTime))))
-        Console.WriteLine($"[{Time.time:0.0}s] the round put a {v.enemyType.enemyName} in the vent at {v.transform.position}");
-    if (Mathf.FloorToInt(Time.time) != Mathf.FloorToInt(Time.time - 0.05f))
-        Console.WriteLine($"[{Time.time:0}s] " + string.Join("; ", rm.SpawnedEnemies.Where(e => e).Select(e =>
+        Console.WriteLine($"[{now + 0.05f:0.0}s] the round put a {v.enemyType.enemyName} in the vent at {v.transform.position}");
+    if (Mathf.FloorToInt(now + 0.05f + 1e-3f) != Mathf.FloorToInt(now + 1e-3f))
+        Console.WriteLine($"[{now + 0.05f:0}s] " + string.Join("; ", rm.SpawnedEnemies.Where(e => e).Select(e =>
             $"{e.enemyType.enemyName}#{e.thisEnemyIndex} state {e.currentBehaviourStateIndex}{(e.isEnemyDead ? " dead" : "")} at {e.transform.position}")
-            .Concat(round.allPlayerScripts.Select(p => $"{p.playerUsername} {p.health} HP{(p.isPlayerDead ? " dead (" + p.causeOfDeath + ")" : "")}"))));
+            .Concat(round.allPlayerScripts.Select(p => $"{p.playerUsername} {p.health} HP{(p.isPlayerDead ? " dead (" + p.causeOfDeath + ")" : "")} at {p.transform.position}"))));
 }
 round.inShipPhase = true;
 round.shipHasLanded = false;
