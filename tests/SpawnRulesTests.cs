@@ -9,7 +9,7 @@ using Xunit;
 public class SpawnRulesTests
 {
     /// <summary>Loads the plug-in with the given .cfg text and lands on the moon at the hour; the round spawns nothing itself.</summary>
-    static RoundManager Landed(string moon, float hour, string cfg = "")
+    internal static RoundManager Landed(string moon, float hour, string cfg = "")
     {
         Engine.Reset();
         Enemies.spawnableEnemies.Clear();
