@@ -71,6 +71,10 @@ round.allPlayerScripts = Enumerable.Range(0, 2).Select(i =>
     p.gameplayCamera.transform.SetParent(p.transform, false);
     p.gameplayCamera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
     p.playerGlobalHead = p.gameplayCamera.transform;
+    var body = p.gameObject.AddComponent<BoxCollider>();
+    body.center = new Vector3(0f, 1f, 0f);
+    body.size = new Vector3(0.8f, 2f, 0.8f);
+    body.isTrigger = true;
     return p;
 }).ToArray();
 round.gameStats.allPlayerStats = round.allPlayerScripts.Select(_ => new PlayerStats()).ToArray();
@@ -121,6 +125,7 @@ for (float now = 0f; now < seconds - 0.025f; now += 0.05f)
 {
     var pressed = keys.Where(k => k.at <= now + 0.025f && k.at > now - 0.025f).ToList();
     foreach (var part in pressed.SelectMany(k => k.key.Split('+'))) Keyboard.current[KeyName(part)].Set(true);
+    foreach (var p in round.allPlayerScripts.Where(p => !p.isPlayerDead && p.isInsideFactory)) Act(p, now);
     Engine.Tick(0.05f);
     foreach (var part in pressed.SelectMany(k => k.key.Split('+'))) Keyboard.current[KeyName(part)].Set(false);
     TimeOfDay.Instance.normalizedTimeOfDay += 0.05f / (18f * 60f);
@@ -137,3 +142,19 @@ Engine.Run(1f);
 Console.WriteLine("The ship left the moon and is in orbit.");
 foreach (var p in round.allPlayerScripts)
     foreach (var note in round.gameStats.allPlayerStats[(int)p.playerClientId].playerNotes) Console.WriteLine($"{p.playerUsername} note: {note}");
+
+// The players act in plain form: each faces the nearest living creature it can see and watches it,
+// walks toward it at 2 m/s while more than 8 m away, and hits it once a second when within 2 m.
+void Act(PlayerControllerB p, float now)
+{
+    var seen = rm.SpawnedEnemies.Where(e => e && !e.isEnemyDead)
+        .OrderBy(e => Vector3.Distance(e.transform.position, p.transform.position)).FirstOrDefault();
+    if (seen == null) return;
+    Vector3 to = seen.transform.position - p.transform.position;
+    to.y = 0f;
+    if (to.sqrMagnitude < 0.01f) return;
+    p.transform.rotation = Quaternion.LookRotation(to.normalized);
+    p.gameplayCamera.transform.LookAt(seen.transform.position + Vector3.up * 1.2f);
+    if (to.magnitude > 8f) p.transform.position += to.normalized * 2f * 0.05f;
+    else if (to.magnitude < 2f && Mathf.FloorToInt(now + 0.05f) != Mathf.FloorToInt(now)) seen.HitEnemy(1, p, true);
+}

@@ -46,6 +46,13 @@ public abstract class EnemyAI : NetworkBehaviour
         if (isEnemyDead) return;
         if (stunNormalizedTimer > 0f) stunNormalizedTimer -= Time.deltaTime;
         serverPosition = transform.position;
+        // The host's collision detect: a player's collider touching one of the enemy's triggers.
+        foreach (var trigger in GetComponentsInChildren<Collider>().Where(c => c.isTrigger && c.enabled))
+            foreach (var p in StartOfRound.Instance.allPlayerScripts)
+            {
+                var body = p != null ? p.GetComponent<Collider>() : null;
+                if (body != null && trigger.bounds.Intersects(body.bounds)) OnCollideWithPlayer(body);
+            }
         if (!IsOwner) return;
         updateDestinationInterval -= Time.deltaTime;
         if (updateDestinationInterval > 0f) return;

@@ -12,7 +12,7 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
+        public Bounds bounds => this is BoxCollider box ? box.World() : new Bounds(transform.position, transform.lossyScale);
     }
     /// <summary>A player's mover; it moves nothing itself.</summary>
     public class CharacterController : Collider
