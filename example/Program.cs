@@ -4,7 +4,7 @@
 // keys asked for, and prints the plug-in's log, the creatures' states and the players' health.
 //
 //   dotnet run --project example -- [--creatures Pianist,Wick] [--seconds 30] [--moon "85 Rend"]
-//       [--hour 7.8] [--keys 2:F6,4:shift+F3] [--config DIR] [--plugins DIR]
+//       [--hour 7.8] [--keys 2:F6,4:shift+F3] [--wrapped 0,1] [--config DIR] [--plugins DIR]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -117,6 +117,10 @@ foreach (var name in Opt("creatures", "").Split(',', StringSplitOptions.RemoveEm
     var vent = rm.allEnemyVents[rm.SpawnedEnemies.Count % rm.allEnemyVents.Length];
     rm.SpawnEnemyGameObject(vent.floorNode.position, 0f, -1, type);
 }
+
+// Players that the HungToDry mod keeps wrapped, by index.
+foreach (var i in Opt("wrapped", "").Split(',', StringSplitOptions.RemoveEmptyEntries))
+    HungToDry.HungToDryAPI.SetWrapped(round.allPlayerScripts[int.Parse(i)], true);
 
 // ---- frames: one game minute per second; key times count from the landing ----
 var announced = new HashSet<(EnemyVent, float)>();
