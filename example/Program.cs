@@ -43,6 +43,14 @@ var floor = new GameObject("Facility floor").AddComponent<BoxCollider>();
 floor.gameObject.layer = 8;
 floor.transform.position = new Vector3(0f, F - 0.5f, 0f);
 floor.size = new Vector3(200f, 1f, 200f);
+// Pillars that block sight (room layer), so some spots are out of view.
+foreach (var x in new[] { -20f, 0f, 20f })
+    foreach (var z in new[] { 0f, 15f })
+    {
+        var pillar = Point("Pillar", new Vector3(x, F + 2f, z)).gameObject.AddComponent<BoxCollider>();
+        pillar.gameObject.layer = 8;
+        pillar.size = new Vector3(3f, 4f, 3f);
+    }
 for (int i = 0; i < 8; i++) Point("AINode", new Vector3(-35f + 10f * i, F, i % 2 == 0 ? 15f : -15f), "AINode");
 rm.allEnemyVents = Enumerable.Range(0, 3).Select(i =>
 {
@@ -147,18 +155,22 @@ Console.WriteLine("The ship left the moon and is in orbit.");
 foreach (var p in round.allPlayerScripts)
     foreach (var note in round.gameStats.allPlayerStats[(int)p.playerClientId].playerNotes) Console.WriteLine($"{p.playerUsername} note: {note}");
 
-// The players act in plain form: each faces the nearest living creature it can see and watches it,
+// The players act in plain form: each faces the nearest living creature in its view and watches it,
 // walks toward it at 2 m/s while more than 8 m away, and hits it once a second when within 2 m.
+// Seeing none, it walks between the AI nodes, a new one every 10 s.
 void Act(PlayerControllerB p, float now)
 {
-    var seen = rm.SpawnedEnemies.Where(e => e && !e.isEnemyDead)
+    Vector3 eye = p.gameplayCamera.transform.position;
+    var seen = rm.SpawnedEnemies.Where(e => e && !e.isEnemyDead
+            && Vector3.Angle(p.gameplayCamera.transform.forward, e.transform.position + Vector3.up * 1.2f - eye) < 50f && !Physics.Linecast(eye, e.transform.position + Vector3.up * 1.2f, round.collidersAndRoomMask, QueryTriggerInteraction.Ignore))
         .OrderBy(e => Vector3.Distance(e.transform.position, p.transform.position)).FirstOrDefault();
-    if (seen == null) return;
-    Vector3 to = seen.transform.position - p.transform.position;
+    var nodes = GameObject.FindGameObjectsWithTag("AINode");
+    Vector3 goal = seen != null ? seen.transform.position : nodes[((int)(now / 10f) + (int)p.playerClientId * 3) % nodes.Length].transform.position;
+    Vector3 to = goal - p.transform.position;
     to.y = 0f;
     if (to.sqrMagnitude < 0.01f) return;
     p.transform.rotation = Quaternion.LookRotation(to.normalized);
-    p.gameplayCamera.transform.LookAt(seen.transform.position + Vector3.up * 1.2f);
-    if (to.magnitude > 8f) p.transform.position += to.normalized * 2f * 0.05f;
-    else if (to.magnitude < 2f && Mathf.FloorToInt(now + 0.05f) != Mathf.FloorToInt(now)) seen.HitEnemy(1, p, true);
+    p.gameplayCamera.transform.LookAt(goal + Vector3.up * 1.2f);
+    if (to.magnitude > (seen != null ? 8f : 0.5f)) p.transform.position += to.normalized * 2f * 0.05f;
+    else if (seen != null && to.magnitude < 2f && Mathf.FloorToInt(now + 0.05f) != Mathf.FloorToInt(now)) seen.HitEnemy(1, p, true);
 }
