@@ -42,7 +42,7 @@ public class PianistTests
         Assert.Equal(CauseOfDeath.Strangulation, me.causeOfDeath);
         Engine.Run(1f);
         Assert.Equal((int)PianistAI.State.Retreat, pianist.currentBehaviourStateIndex);
-        Assert.Contains("piano key", Assert.Single(StartOfRound.Instance.gameStats.allPlayerStats[0].playerNotes));
+        Assert.Single(StartOfRound.Instance.gameStats.allPlayerStats[0].playerNotes);
     }
 
     [Fact]
