@@ -137,7 +137,7 @@ for (float now = 0f; now < seconds - 0.025f; now += 0.05f)
 {
     var pressed = keys.Where(k => k.at <= now + 0.025f && k.at > now - 0.025f).ToList();
     foreach (var part in pressed.SelectMany(k => k.key.Split('+'))) Keyboard.current[KeyName(part)].Set(true);
-    foreach (var p in round.allPlayerScripts.Where(p => !p.isPlayerDead && p.isInsideFactory)) Act(p, now);
+    foreach (var p in round.allPlayerScripts.Where(p => !p.isPlayerDead && p.isInsideFactory && p.inAnimationWithEnemy == null && !p.disableMoveInput)) Act(p, now);
     Engine.Tick(0.05f);
     foreach (var part in pressed.SelectMany(k => k.key.Split('+'))) Keyboard.current[KeyName(part)].Set(false);
     TimeOfDay.Instance.normalizedTimeOfDay += 0.05f / (18f * 60f);
