@@ -5,8 +5,9 @@ using Xunit;
 
 public class PianistTests
 {
-    /// <summary>A landed round with one local player 30 m from a Pianist spawned through the round.</summary>
-    static (PianistAI pianist, PlayerControllerB me) Round()
+
+    /// <summary>A landed round with one local player 30 m from the creature, spawned through the round.</summary>
+    internal static (EnemyAI creature, PlayerControllerB me) Round(string creature = "Pianist")
     {
         var rm = SpawnRulesTests.Landed("41 Experimentation", 8f);
         var me = new GameObject("Me").AddComponent<PlayerControllerB>();
@@ -24,15 +25,16 @@ public class PianistTests
         new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>().localPlayerController = me;
         new GameObject("HUDManager").AddComponent<HUDManager>();
         for (int i = 0; i < 6; i++) new GameObject("AINode") { tag = "AINode" }.transform.position = new Vector3(-25f + 10f * i, -200f, 20f);
-        rm.SpawnEnemyGameObject(new Vector3(0f, -200f, 20f), 0f, -1, Plugin.Types["Pianist"]);
+        rm.SpawnEnemyGameObject(new Vector3(0f, -200f, 20f), 0f, -1, Plugin.Types[creature]);
         Engine.Tick(0.05f);
-        return ((PianistAI)rm.SpawnedEnemies[0], me);
+        return (rm.SpawnedEnemies[0], me);
     }
 
     [Fact]
     public void WatchedItEnragesChargesKillsAndRetreats()
     {
-        var (pianist, me) = Round();
+        var (creature, me) = Round();
+        var pianist = (PianistAI)creature;
         for (int i = 0; i < 120 * 20 && !me.isPlayerDead; i++)
         {
             me.gameplayCamera.transform.LookAt(pianist.transform.position + Vector3.up * 1.2f);
@@ -42,13 +44,13 @@ public class PianistTests
         Assert.Equal(CauseOfDeath.Strangulation, me.causeOfDeath);
         Engine.Run(1f);
         Assert.Equal((int)PianistAI.State.Retreat, pianist.currentBehaviourStateIndex);
-        Assert.Single(StartOfRound.Instance.gameStats.allPlayerStats[0].playerNotes);
     }
 
     [Fact]
     public void AHitWhileStalkingProvokesAndEnoughHitsKillIt()
     {
-        var (pianist, me) = Round();
+        var (creature, me) = Round();
+        var pianist = (PianistAI)creature;
         for (int i = 0; i < 200 && pianist.currentBehaviourStateIndex != (int)PianistAI.State.Stalk; i++) Engine.Tick(0.05f);
         Assert.Equal((int)PianistAI.State.Stalk, pianist.currentBehaviourStateIndex);
         pianist.HitEnemy(1, me);

@@ -53,6 +53,7 @@ public class SpawnRulesTests
     [Fact]
     public void LiveRaritiesDropAtTheCapOnceADayAndBeforeTheGrinnerHourThenRestore()
     {
+        int logFrom = BepInEx.Logging.Logger.Lines.Count;
         var rm = Landed("41 Experimentation", 8f);
         Assert.Equal(0, Rarity(rm, "Grinner"));
 
@@ -75,7 +76,7 @@ public class SpawnRulesTests
         Assert.Equal(20, Rarity(rm, "Pratfall"));
         Assert.Equal(10, Rarity(rm, "Grinner"));
         Assert.Equal(0, Rarity(rm, "GutterWisp"));
-        Assert.Single(BepInEx.Logging.Logger.Lines, l => l.Contains("Caregiver: at its cap"));
+        Assert.Single(BepInEx.Logging.Logger.Lines.Skip(logFrom), l => l.Contains("Caregiver: at its cap"));
 
         StartOfRound.Instance.inShipPhase = true;
         Engine.Run(1f);
