@@ -71,10 +71,13 @@ foreach (var (id, outside, at) in new[] { (0, true, new Vector3(0f, 0f, -100f)),
 }
 round.allPlayerScripts = Enumerable.Range(0, 2).Select(i =>
 {
-    var p = Point("Player" + i, new Vector3(-5f + 10f * i, F, -30f)).gameObject.AddComponent<PlayerControllerB>();
+    var p = Point("Player" + i, i == 0 ? new Vector3(-5f, F, -30f) : round.elevatorTransform.position).gameObject.AddComponent<PlayerControllerB>();
     p.playerClientId = (ulong)i;
     p.playerUsername = "Player" + i;
-    p.isInsideFactory = true;
+    // Player0 is this process's own player and goes inside; Player1 (whose client is not run
+    // here) waits in the ship.
+    p.isInsideFactory = i == 0;
+    p.isInHangarShipRoom = i != 0;
     p.gameplayCamera = Point("Camera", Vector3.zero).gameObject.AddComponent<Camera>();
     p.gameplayCamera.transform.SetParent(p.transform, false);
     p.gameplayCamera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
@@ -90,11 +93,11 @@ network.localPlayerController = round.allPlayerScripts[0];
 var items = AssetBundle.LoadFromFile(Path.Combine(here, "hostassets"))!;
 round.allItemsList.itemsList.AddRange(new[] { "Flashlight", "Shovel", "ClownHorn", "LargeAxle" }.Select(n => items.LoadAsset<Item>(n)!));
 var flashlight = UnityEngine.Object.Instantiate(items.LoadAsset<Item>("Flashlight")!.spawnPrefab).GetComponent<FlashlightItem>();
-flashlight.transform.SetParent(round.allPlayerScripts[1].transform, false);
-flashlight.playerHeldBy = round.allPlayerScripts[1];
+flashlight.transform.SetParent(round.allPlayerScripts[0].transform, false);
+flashlight.playerHeldBy = round.allPlayerScripts[0];
 flashlight.isHeld = true;
 flashlight.SwitchFlashlight(true);
-round.allPlayerScripts[1].currentlyHeldObjectServer = flashlight;
+round.allPlayerScripts[0].currentlyHeldObjectServer = flashlight;
 for (int i = 0; i < 3; i++)
     UnityEngine.Object.Instantiate(items.LoadAsset<Item>("LargeAxle")!.spawnPrefab, new Vector3(-20f + 20f * i, F, 5f), Quaternion.identity, rm.spawnedScrapContainer);
 UnityEngine.Object.FindObjectOfType<Terminal>().groupCredits = 60;
