@@ -16,7 +16,7 @@ namespace UnityEngine
         private static int nextId = 1;
         private readonly int id = nextId++;
         internal bool destroyed;
-        public string name { get; set; } = "";
+        public virtual string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
         internal bool dontDestroyOnLoad;
         public int GetInstanceID() => id;
@@ -154,6 +154,8 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
+        /// <summary>As in the engine, a component's name is its GameObject's.</summary>
+        public override string name { get => gameObject != null ? gameObject.name : base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
         public bool CompareTag(string t) => gameObject.CompareTag(t);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
