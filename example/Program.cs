@@ -43,6 +43,10 @@ var floor = new GameObject("Facility floor").AddComponent<BoxCollider>();
 floor.gameObject.layer = 8;
 floor.transform.position = new Vector3(0f, F - 0.5f, 0f);
 floor.size = new Vector3(200f, 1f, 200f);
+var ceiling = new GameObject("Facility ceiling").AddComponent<BoxCollider>();
+ceiling.gameObject.layer = 8;
+ceiling.transform.position = new Vector3(0f, F + 4.5f, 0f);
+ceiling.size = new Vector3(200f, 1f, 200f);
 // Pillars that block sight (room layer), so some spots are out of view.
 foreach (var x in new[] { -20f, 0f, 20f })
     foreach (var z in new[] { 0f, 15f })
