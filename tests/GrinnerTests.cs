@@ -1,3 +1,4 @@
+using GameNetcodeStuff;
 using TrueTerrorInside;
 using UnityEngine;
 using Xunit;
@@ -13,6 +14,21 @@ public class GrinnerTests
         for (int i = 0; i < 90 * 20 && !me.isPlayerDead; i++) Engine.Tick(0.05f);
         Assert.True(me.isPlayerDead);
         Assert.Null(me.deadBody);
+    }
+
+    [Fact]
+    public void EnoughHitsWhileItEatsDropTheVictimAlive()
+    {
+        var (grinner, me) = PianistTests.Round("Grinner");
+        var friend = new GameObject("Friend").AddComponent<PlayerControllerB>();
+        for (int i = 0; i < 90 * 20 && !me.isPlayerDead && State(grinner) != (int)GrinnerAI.State.Devour; i++) Engine.Tick(0.05f);
+        for (int i = 0; i < 10 * 20 && !me.isPlayerDead && State(grinner) == (int)GrinnerAI.State.Devour; i++)
+        {
+            if (i % 4 == 0) grinner.HitEnemy(1, friend);
+            Engine.Tick(0.05f);
+        }
+        Assert.False(me.isPlayerDead);
+        Assert.Equal(20, me.health);
     }
 
     [Fact]
