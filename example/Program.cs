@@ -97,13 +97,15 @@ network.localPlayerController = round.allPlayerScripts[0];
 var items = AssetBundle.LoadFromFile(Path.Combine(here, "hostassets"))!;
 round.allItemsList.itemsList.AddRange(new[] { "Flashlight", "Shovel", "ClownHorn", "LargeAxle" }.Select(n => items.LoadAsset<Item>(n)!));
 var flashlight = UnityEngine.Object.Instantiate(items.LoadAsset<Item>("Flashlight")!.spawnPrefab).GetComponent<FlashlightItem>();
+flashlight.NetworkObject.Spawn();
 flashlight.transform.SetParent(round.allPlayerScripts[0].transform, false);
 flashlight.playerHeldBy = round.allPlayerScripts[0];
 flashlight.isHeld = true;
 flashlight.SwitchFlashlight(true);
 round.allPlayerScripts[0].currentlyHeldObjectServer = flashlight;
 for (int i = 0; i < 3; i++)
-    UnityEngine.Object.Instantiate(items.LoadAsset<Item>("LargeAxle")!.spawnPrefab, new Vector3(-20f + 20f * i, F, 5f), Quaternion.identity, rm.spawnedScrapContainer);
+    UnityEngine.Object.Instantiate(items.LoadAsset<Item>("LargeAxle")!.spawnPrefab, new Vector3(-20f + 20f * i, F, 5f), Quaternion.identity, rm.spawnedScrapContainer)
+        .GetComponent<Unity.Netcode.NetworkObject>().Spawn();
 UnityEngine.Object.FindObjectOfType<Terminal>().groupCredits = 60;
 
 // ---- the load, as BepInEx does it ----
