@@ -371,10 +371,27 @@ public class GrabbableObject : NetworkBehaviour
     public bool isBeingUsed, isHeld, isHeldByEnemy, isPocketed, isInElevator, isInShipRoom, isInFactory = true;
     public bool deactivated, hasHitGround, grabbableToEnemies = true;
     public int scrapValue;
-    public float fallTime, floorYRot;
+    public float fallTime = 1f, floorYRot;
     public Transform parentObject;
     public PlayerControllerB playerHeldBy;
     public Vector3 startFallingPosition, targetFloorPosition;
+
+    // An item settles on the floor below where it starts.
+    private void Start()
+    {
+        var floor = GetItemFloorPosition();
+        targetFloorPosition = transform.parent != null ? transform.parent.InverseTransformPoint(floor) : floor;
+    }
+
+    /// <summary>A held item follows what holds it; a dropped one lands on its target floor position.</summary>
+    private void LateUpdate()
+    {
+        if (parentObject != null) { transform.position = parentObject.position; return; }
+        if (fallTime >= 1f || isHeld) return;
+        transform.localPosition = targetFloorPosition;
+        fallTime = 1f;
+        hasHitGround = true;
+    }
 
     public void EnablePhysics(bool enable)
     {
