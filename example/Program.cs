@@ -166,7 +166,7 @@ foreach (var p in round.allPlayerScripts)
 
 // The players act in plain form: each faces the nearest living creature in its view and watches it,
 // walks toward it at 2 m/s while more than 8 m away, and hits it once a second when within 2 m.
-// Seeing none, it picks up loose scrap within 15 m, or walks between the AI nodes, a new one every 10 s.
+// Seeing none, it picks up loose scrap within 20 m, or walks between the AI nodes, a new one every 10 s.
 void Act(PlayerControllerB p, float now)
 {
     Vector3 eye = p.gameplayCamera.transform.position;
@@ -175,10 +175,10 @@ void Act(PlayerControllerB p, float now)
             && Vector3.Angle(p.gameplayCamera.transform.forward, e.transform.position + Vector3.up * 1.2f - eye) < 50f && !Physics.Linecast(eye, e.transform.position + Vector3.up * 1.2f, round.collidersAndRoomMask, QueryTriggerInteraction.Ignore))
         .OrderBy(e => Vector3.Distance(e.transform.position, p.transform.position)).FirstOrDefault();
     var nodes = GameObject.FindGameObjectsWithTag("AINode");
-    // Scrap lying loose within 15 m is picked up: walked to, then held in the other hand.
+    // Scrap lying loose within 20 m is picked up: walked to, then held in the other hand.
     var scrap = seen != null ? null : UnityEngine.Object.FindObjectsOfType<GrabbableObject>()
         .Where(g => g.itemProperties != null && g.itemProperties.isScrap && !g.isHeld && !g.isHeldByEnemy && g.fallTime >= 1f
-            && Vector3.Distance(g.transform.position, p.transform.position) < 15f)
+            && Vector3.Distance(g.transform.position, p.transform.position) < 20f)
         .OrderBy(g => Vector3.Distance(g.transform.position, p.transform.position)).FirstOrDefault();
     if (scrap != null && Vector3.Distance(scrap.transform.position, p.transform.position) < 1f)
     {
