@@ -311,8 +311,9 @@ public class RoundManager : NetworkBehaviour
         float t = TimeOfDay.Instance != null ? TimeOfDay.Instance.normalizedTimeOfDay : 0f;
         var weights = currentLevel.Enemies.Select(e => e.rarity * (e.enemyType.probabilityCurve != null ? e.enemyType.probabilityCurve.Evaluate(t) : 1f)).ToList();
         var free = allEnemyVents.Where(v => !v.occupied).ToList();
-        float roll = UnityEngine.Random.Range(0f, weights.Sum());
-        if (free.Count == 0 || weights.Sum() <= 0f) return;
+        float total = weights.Sum();
+        if (free.Count == 0 || total <= 0f) return;
+        float roll = UnityEngine.Random.Range(0f, total);
         for (int i = 0; i < weights.Count; i++)
         {
             if (weights[i] <= 0f || (roll -= weights[i]) > 0f) continue;
