@@ -7,7 +7,7 @@ using Xunit;
 public class GutterWispTests
 {
     /// <summary>A GutterWisp with two inside vents and one scrap item; returns once it has baited a vent and hidden.</summary>
-    static (EnemyAI wisp, GameNetcodeStuff.PlayerControllerB me, GrabbableObject bait) Baited()
+    internal static (EnemyAI wisp, GameNetcodeStuff.PlayerControllerB me, GrabbableObject bait) Baited()
     {
         var (wisp, me) = PianistTests.Round("GutterWisp");
         foreach (var (vent, x) in RoundManager.Instance.allEnemyVents.Zip(new[] { -10f, 10f }))
@@ -45,5 +45,23 @@ public class GutterWispTests
         Engine.Run(5f);
         Assert.NotEqual((int)GutterWispAI.State.Ambush, wisp.currentBehaviourStateIndex);
         Assert.Equal(100, me.health);
+    }
+}
+
+public class GutterWispGrabTests
+{
+    [Theory]
+    [InlineData(100, false)]
+    [InlineData(10, true)]
+    public void AVictimAboveTheDrainFloorIsDraggedAndDrainedAndOneAtItIsShredded(int health, bool shredded)
+    {
+        var (wisp, me, bait) = GutterWispTests.Baited();
+        me.health = health;
+        me.transform.position = bait.transform.position + Vector3.back;
+        bait.isHeld = true;
+        bait.playerHeldBy = me;
+        Engine.Run(40f);
+        Assert.Equal(shredded, me.isPlayerDead);
+        if (!shredded) Assert.Equal(20, me.health);
     }
 }
