@@ -20,6 +20,7 @@ string Opt(string key, string def) => opt.TryGetValue(key, out var v) ? v : def;
 string here = AppContext.BaseDirectory;
 string plugins = Opt("plugins", here);
 float seconds = float.Parse(Opt("seconds", "10"), System.Globalization.CultureInfo.InvariantCulture);
+float stunAt = float.Parse(Opt("stun", "-1"), System.Globalization.CultureInfo.InvariantCulture);
 var keys = Opt("keys", "").Split(',', StringSplitOptions.RemoveEmptyEntries)
     .Select(k => k.Split(':')).Select(k => (at: float.Parse(k[0], System.Globalization.CultureInfo.InvariantCulture), key: k[1])).ToList();
 
@@ -55,6 +56,16 @@ foreach (var x in new[] { -20f, 0f, 20f })
         pillar.gameObject.layer = 8;
         pillar.size = new Vector3(3f, 4f, 3f);
     }
+// A doorway 9 m along Player0's first walk: a door in a 2 m gap between two wall pieces, facing the walk.
+var doorway = Point("Door", new Vector3(-10f, F, -22.5f));
+doorway.rotation = Quaternion.LookRotation(new Vector3(-30f, 0f, 45f));
+doorway.gameObject.AddComponent<DoorLock>();
+foreach (var side in new[] { -1.25f, 1.25f })
+{
+    var wall = Point("Doorway wall", doorway.position + doorway.right * side + Vector3.up * 2f).gameObject.AddComponent<BoxCollider>();
+    wall.gameObject.layer = 8;
+    wall.size = new Vector3(0.5f, 4f, 0.5f);
+}
 for (int i = 0; i < 8; i++) Point("AINode", new Vector3(-35f + 10f * i, F, i % 2 == 0 ? 15f : -15f), "AINode");
 rm.allEnemyVents = Enumerable.Range(0, 3).Select(i =>
 {
@@ -86,6 +97,8 @@ round.allPlayerScripts = Enumerable.Range(0, 2).Select(i =>
     p.gameplayCamera.transform.SetParent(p.transform, false);
     p.gameplayCamera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
     p.playerGlobalHead = p.gameplayCamera.transform;
+    p.thisPlayerModel = Point("Body", Vector3.zero).gameObject.AddComponent<SkinnedMeshRenderer>();
+    p.thisPlayerModel.transform.SetParent(p.transform, false);
     var body = p.gameObject.AddComponent<BoxCollider>();
     body.center = new Vector3(0f, 1f, 0f);
     body.size = new Vector3(0.8f, 2f, 0.8f);
@@ -147,6 +160,13 @@ for (float now = 0f; now < seconds - 0.025f; now += 0.05f)
     var pressed = keys.Where(k => k.at <= now + 0.025f && k.at > now - 0.025f).ToList();
     foreach (var part in pressed.SelectMany(k => k.key.Split('+'))) Keyboard.current[KeyName(part)].Set(true);
     foreach (var p in round.allPlayerScripts.Where(p => !p.isPlayerDead && p.isInsideFactory && p.inAnimationWithEnemy == null && !p.disableMoveInput)) Act(p, now);
+    // A stun grenade that Player0 sets off stuns each creature within 10 m of it for 5 s.
+    if (Mathf.Abs(now - stunAt) < 0.025f)
+        foreach (var e in rm.SpawnedEnemies.Where(e => e && Vector3.Distance(e.transform.position, round.allPlayerScripts[0].transform.position) < 10f))
+        {
+            Console.WriteLine($"[{now:0.0}s] Player0's stun grenade stuns {e.enemyType.enemyName}#{e.thisEnemyIndex}");
+            e.SetEnemyStunned(true, 5f, round.allPlayerScripts[0]);
+        }
     Engine.Tick(0.05f);
     foreach (var part in pressed.SelectMany(k => k.key.Split('+'))) Keyboard.current[KeyName(part)].Set(false);
     TimeOfDay.Instance.normalizedTimeOfDay += 0.05f / (18f * 60f);

@@ -1,4 +1,5 @@
-// Stand-in for Unity's navigation (UnityEngine.AI): a flat navmesh on which every point lies;
+// Stand-in for Unity's navigation (UnityEngine.AI): a flat navmesh on which every point lies (a
+// sampled point drops onto a floor found within the sample distance below it);
 // paths are straight lines, and a NavMeshAgent moves its transform toward its destination at its
 // speed on each tick of the player loop.
 using System.Collections.Generic;
@@ -30,7 +31,8 @@ namespace UnityEngine.AI
         public const int AllAreas = -1;
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = sourcePosition, normal = Vector3.up, hit = true };
+            var onFloor = Physics.Raycast(sourcePosition + Vector3.up * 0.5f, Vector3.down, out var floor, maxDistance + 0.5f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+            hit = new NavMeshHit { position = onFloor ? floor.point : sourcePosition, normal = Vector3.up, hit = true };
             return true;
         }
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
