@@ -36,7 +36,7 @@ public abstract class EnemyAI : NetworkBehaviour
     public virtual void Start()
     {
         agent = GetComponentInChildren<NavMeshAgent>();
-        serverPosition = transform.position;
+        serverPosition = destination = transform.position;
         GetAINodes();
     }
 

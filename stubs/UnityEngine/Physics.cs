@@ -72,7 +72,8 @@ namespace UnityEngine
         private static IEnumerable<BoxCollider> Boxes(int mask, QueryTriggerInteraction q)
             => Object.FindObjectsOfType<BoxCollider>().Where(b => b.enabled && (mask & (1 << b.gameObject.layer)) != 0 && !(b.isTrigger && q == QueryTriggerInteraction.Ignore));
 
-        /// <summary>Slab test of a ray against a box, grown by radius; gives entry distance and face normal.</summary>
+        /// <summary>Slab test of a ray against a box, grown by radius; gives entry distance and face normal.
+        /// A ray that starts inside or on the box misses it, as in Unity.</summary>
         private static bool Cast(Bounds b, Vector3 o, Vector3 d, float radius, float max, out float dist, out Vector3 normal)
         {
             Vector3 lo = b.min - Vector3.one * radius, hi = b.max + Vector3.one * radius;
@@ -89,7 +90,7 @@ namespace UnityEngine
                 if (tmin > tmax) return false;
             }
             dist = tmin;
-            return true;
+            return tmin > 0f;
         }
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction q)
