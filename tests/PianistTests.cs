@@ -7,7 +7,7 @@ public class PianistTests
 {
 
     /// <summary>A landed round with one local player 30 m from the creature, spawned through the round.</summary>
-    internal static (EnemyAI creature, PlayerControllerB me) Round(string creature = "Pianist")
+    internal static (EnemyAI creature, PlayerControllerB me) Round(string creature = "Pianist", System.Action? beforeSpawn = null)
     {
         var rm = SpawnRulesTests.Landed("41 Experimentation", 8f);
         var me = new GameObject("Me").AddComponent<PlayerControllerB>();
@@ -25,6 +25,7 @@ public class PianistTests
         new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>().localPlayerController = me;
         new GameObject("HUDManager").AddComponent<HUDManager>();
         for (int i = 0; i < 6; i++) new GameObject("AINode") { tag = "AINode" }.transform.position = new Vector3(-25f + 10f * i, -200f, 20f);
+        beforeSpawn?.Invoke();
         rm.SpawnEnemyGameObject(new Vector3(0f, -200f, 20f), 0f, -1, Plugin.Types[creature]);
         Engine.Tick(0.05f);
         return (rm.SpawnedEnemies[0], me);
