@@ -108,6 +108,7 @@ round.allPlayerScripts = Enumerable.Range(0, 2).Select(i =>
 round.gameStats.allPlayerStats = round.allPlayerScripts.Select(_ => new PlayerStats()).ToArray();
 network.localPlayerController = round.allPlayerScripts[0];
 var items = AssetBundle.LoadFromFile(Path.Combine(here, "hostassets"))!;
+round.playerBloodPrefab = items.LoadAsset<GameObject>("PlayerBlood");
 round.allItemsList.itemsList.AddRange(new[] { "Flashlight", "Shovel", "ClownHorn", "LargeAxle" }.Select(n => items.LoadAsset<Item>(n)!));
 var flashlight = UnityEngine.Object.Instantiate(items.LoadAsset<Item>("Flashlight")!.spawnPrefab).GetComponent<FlashlightItem>();
 flashlight.NetworkObject.Spawn();

@@ -364,6 +364,13 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.HighDefinition
 {
+    /// <summary>Projects its material onto surfaces in its box; nothing is drawn here.</summary>
+    public class DecalProjector : MonoBehaviour
+    {
+        public Material material { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+    }
+
     public struct LocalVolumetricFogArtistParameters
     {
         public Color albedo;
