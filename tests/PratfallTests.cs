@@ -84,8 +84,8 @@ public class PratfallTests
         Assert.Equal((int)PratfallAI.State.Flee, State(pratfall));
 
         for (int i = 0; i < 120 * 20 && State(pratfall) != (int)PratfallAI.State.KillRush; i++) Engine.Tick(0.05f);
-        // Once the charge is under way (at rush speed), a hit a tick: they add up to RushBreakDamage (5).
-        for (int i = 0; i < 20 * 20 && pratfall.agent.speed < 15f; i++) Engine.Tick(0.05f);
+        // Once the charge is under way (at RushSpeed, 21 m/s), a hit a tick: they add up to RushBreakDamage (5).
+        for (int i = 0; i < 20 * 20 && pratfall.agent.speed < 20f; i++) Engine.Tick(0.05f);
         for (int i = 0; i < 5; i++) { pratfall.HitEnemy(1, me, true); Engine.Tick(0.05f); }
         Assert.Equal((int)PratfallAI.State.Flee, State(pratfall));
         Assert.False(me.isPlayerDead);
