@@ -11,12 +11,40 @@ public class PratfallTests
     static int State(EnemyAI a) => a.currentBehaviourStateIndex;
 
     /// <summary>The round with a Pratfall whose kill meter fills within seconds and whose kill is a trip at this chance.</summary>
-    static (EnemyAI pratfall, PlayerControllerB me) Round(float tripKillChance) => PianistTests.Round("Pratfall", () =>
+    static (EnemyAI pratfall, PlayerControllerB me) Round(float tripKillChance, string taunts = "trip,friend,footsteps,applause,closer,flashlight,balloon,laugh,horn", float meterFillSeconds = 0f) => PianistTests.Round("Pratfall", () =>
     {
         var cfg = (PluginConfig)typeof(Plugin).GetProperty("Cfg", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
-        cfg.Pratfall.MeterFillSeconds.Value = 0f;
+        cfg.Pratfall.MeterFillSeconds.Value = meterFillSeconds;
         cfg.Pratfall.TripKillChance.Value = tripKillChance;
+        cfg.Pratfall.Taunts.Value = taunts;
+        cfg.Pratfall.TauntMinGap.Value = cfg.Pratfall.TauntMaxGap.Value = 2f;
     });
+
+    /// <summary>A floor, and a door in a 2 m gap 10 m behind the player, who faces it.</summary>
+    static void Doorway(PlayerControllerB me)
+    {
+        Box(new Vector3(0f, -200.5f, 0f), new Vector3(200f, 1f, 200f));
+        var door = new GameObject("Door");
+        door.transform.position = new Vector3(0f, -200f, -20f);
+        door.AddComponent<DoorLock>();
+        Box(new Vector3(-1.25f, -198f, -20f), new Vector3(0.5f, 4f, 0.5f));
+        Box(new Vector3(1.25f, -198f, -20f), new Vector3(0.5f, 4f, 0.5f));
+        me.transform.rotation = Quaternion.LookRotation(Vector3.back);
+    }
+
+    /// <summary>Ticks up to the given seconds; the player walks toward the doorway while the Pratfall is in the state and nothing holds them.</summary>
+    static HashSet<int> WalkThroughDoorwayDuring(EnemyAI pratfall, PlayerControllerB me, PratfallAI.State state, float seconds, System.Func<bool> done)
+    {
+        var states = new HashSet<int>();
+        for (int i = 0; i < seconds * 20 && !done(); i++)
+        {
+            if (State(pratfall) == (int)state && !me.disableMoveInput && me.inAnimationWithEnemy == null && me.transform.position.z > -35f)
+                me.transform.position += Vector3.back * 0.1f;
+            Engine.Tick(0.05f);
+            states.Add(State(pratfall));
+        }
+        return states;
+    }
 
     static void Box(Vector3 at, Vector3 size)
     {
@@ -41,25 +69,23 @@ public class PratfallTests
     public void TheTripKillWiresTheDoorwayAheadOfTheWalkingPlayerAndTakesBothEyes()
     {
         var (pratfall, me) = Round(1f);
-        Box(new Vector3(0f, -200.5f, 0f), new Vector3(200f, 1f, 200f));
-        var door = new GameObject("Door");
-        door.transform.position = new Vector3(0f, -200f, -20f);
-        door.AddComponent<DoorLock>();
-        Box(new Vector3(-1.25f, -198f, -20f), new Vector3(0.5f, 4f, 0.5f));
-        Box(new Vector3(1.25f, -198f, -20f), new Vector3(0.5f, 4f, 0.5f));
-        me.transform.rotation = Quaternion.LookRotation(Vector3.back);
-        var states = new HashSet<int>();
-        for (int i = 0; i < 90 * 20 && !me.isPlayerDead; i++)
-        {
-            // Once the kill begins, the player walks toward the doorway until something stops them.
-            if (State(pratfall) == (int)PratfallAI.State.KillTrip && !me.disableMoveInput && me.inAnimationWithEnemy == null && me.transform.position.z > -35f)
-                me.transform.position += Vector3.back * 0.1f;
-            Engine.Tick(0.05f);
-            states.Add(State(pratfall));
-        }
+        Doorway(me);
+        var states = WalkThroughDoorwayDuring(pratfall, me, PratfallAI.State.KillTrip, 90f, () => me.isPlayerDead);
         Assert.True(me.isPlayerDead);
         Assert.True(me.transform.position.z > -21f && me.transform.position.z < -19f);
         Assert.DoesNotContain((int)PratfallAI.State.KillRush, states);
+    }
+
+    [Fact]
+    public void TheTripTauntTripsTheWalkerAtTheDoorwayAndLetsThemGetUp()
+    {
+        var (pratfall, me) = Round(0f, "trip", 1e6f);
+        Doorway(me);
+        bool tripped = false;
+        WalkThroughDoorwayDuring(pratfall, me, PratfallAI.State.Taunt, 60f, () => (tripped |= me.disableMoveInput) && !me.disableMoveInput);
+        Assert.True(tripped);
+        Assert.False(me.isPlayerDead);
+        Assert.Equal(100, me.health);
     }
 
     [Fact]
