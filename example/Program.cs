@@ -40,32 +40,25 @@ Transform Point(string name, Vector3 at, string tag = "Untagged")
     g.transform.position = at;
     return g.transform;
 }
-var floor = new GameObject("Facility floor").AddComponent<BoxCollider>();
-floor.gameObject.layer = 8;
-floor.transform.position = new Vector3(0f, F - 0.5f, 0f);
-floor.size = new Vector3(200f, 1f, 200f);
-var ceiling = new GameObject("Facility ceiling").AddComponent<BoxCollider>();
-ceiling.gameObject.layer = 8;
-ceiling.transform.position = new Vector3(0f, F + 4.5f, 0f);
-ceiling.size = new Vector3(200f, 1f, 200f);
+// A solid box on the room layer, which blocks sight and rays.
+void Wall(string name, Vector3 at, Vector3 size)
+{
+    var box = Point(name, at).gameObject.AddComponent<BoxCollider>();
+    box.gameObject.layer = 8;
+    box.size = size;
+}
+Wall("Facility floor", new Vector3(0f, F - 0.5f, 0f), new Vector3(200f, 1f, 200f));
+Wall("Facility ceiling", new Vector3(0f, F + 4.5f, 0f), new Vector3(200f, 1f, 200f));
 // Pillars that block sight (room layer), so some spots are out of view.
 foreach (var x in new[] { -20f, 0f, 20f })
     foreach (var z in new[] { 0f, 15f })
-    {
-        var pillar = Point("Pillar", new Vector3(x, F + 2f, z)).gameObject.AddComponent<BoxCollider>();
-        pillar.gameObject.layer = 8;
-        pillar.size = new Vector3(3f, 4f, 3f);
-    }
+        Wall("Pillar", new Vector3(x, F + 2f, z), new Vector3(3f, 4f, 3f));
 // A doorway 9 m along Player0's first walk: a door in a 2 m gap between two wall pieces, facing the walk.
 var doorway = Point("Door", new Vector3(-10f, F, -22.5f));
 doorway.rotation = Quaternion.LookRotation(new Vector3(-30f, 0f, 45f));
 doorway.gameObject.AddComponent<DoorLock>();
 foreach (var side in new[] { -1.25f, 1.25f })
-{
-    var wall = Point("Doorway wall", doorway.position + doorway.right * side + Vector3.up * 2f).gameObject.AddComponent<BoxCollider>();
-    wall.gameObject.layer = 8;
-    wall.size = new Vector3(0.5f, 4f, 0.5f);
-}
+    Wall("Doorway wall", doorway.position + doorway.right * side + Vector3.up * 2f, new Vector3(0.5f, 4f, 0.5f));
 for (int i = 0; i < 8; i++) Point("AINode", new Vector3(-35f + 10f * i, F, i % 2 == 0 ? 15f : -15f), "AINode");
 rm.allEnemyVents = Enumerable.Range(0, 3).Select(i =>
 {

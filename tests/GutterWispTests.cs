@@ -7,7 +7,7 @@ using Xunit;
 public class GutterWispTests
 {
     /// <summary>A GutterWisp with two inside vents and one scrap item; returns once it has baited a vent and hidden.</summary>
-    internal static (EnemyAI wisp, GameNetcodeStuff.PlayerControllerB me, GrabbableObject bait) Baited()
+    static (EnemyAI wisp, GameNetcodeStuff.PlayerControllerB me, GrabbableObject bait) Baited()
     {
         var (wisp, me) = PianistTests.Round("GutterWisp");
         foreach (var (vent, x) in RoundManager.Instance.allEnemyVents.Zip(new[] { -10f, 10f }))
@@ -46,16 +46,13 @@ public class GutterWispTests
         Assert.NotEqual((int)GutterWispAI.State.Ambush, wisp.currentBehaviourStateIndex);
         Assert.Equal(100, me.health);
     }
-}
 
-public class GutterWispGrabTests
-{
     [Theory]
     [InlineData(100, false)]
     [InlineData(10, true)]
     public void AVictimAboveTheDrainFloorIsDraggedAndDrainedAndOneAtItIsShredded(int health, bool shredded)
     {
-        var (wisp, me, bait) = GutterWispTests.Baited();
+        var (wisp, me, bait) = Baited();
         me.health = health;
         me.transform.position = bait.transform.position + Vector3.back;
         bait.isHeld = true;

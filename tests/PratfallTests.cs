@@ -10,12 +10,16 @@ public class PratfallTests
 {
     static int State(EnemyAI a) => a.currentBehaviourStateIndex;
 
-    /// <summary>The round with a Pratfall whose kill meter fills within seconds and whose kill is a trip at this chance.</summary>
-    static (EnemyAI pratfall, PlayerControllerB me) Round(float tripKillChance, string taunts = "trip,friend,footsteps,applause,closer,flashlight,balloon,laugh,horn", float meterFillSeconds = 0f) => PianistTests.Round("Pratfall", () =>
+    /// <summary>
+    /// The round with a Pratfall whose kill meter fills within seconds (or as given) and whose kill is a
+    /// trip at this chance; with taunts given, only those, one every 2 s.
+    /// </summary>
+    static (EnemyAI pratfall, PlayerControllerB me) Round(float tripKillChance, string? taunts = null, float meterFillSeconds = 0f) => PianistTests.Round("Pratfall", () =>
     {
         var cfg = (PluginConfig)typeof(Plugin).GetProperty("Cfg", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
         cfg.Pratfall.MeterFillSeconds.Value = meterFillSeconds;
         cfg.Pratfall.TripKillChance.Value = tripKillChance;
+        if (taunts == null) return;
         cfg.Pratfall.Taunts.Value = taunts;
         cfg.Pratfall.TauntMinGap.Value = cfg.Pratfall.TauntMaxGap.Value = 2f;
     });
