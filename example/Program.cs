@@ -31,7 +31,7 @@ T Host<T>(string name) where T : Component => new GameObject(name).AddComponent<
 var network = Host<GameNetworkManager>("GameNetworkManager");
 var round = Host<StartOfRound>("StartOfRound");
 var rm = Host<RoundManager>("RoundManager");
-Host<HUDManager>("HUDManager");
+var screen = Host<HUDManager>("HUDManager").playerScreenTexture = Host<UnityEngine.UI.RawImage>("Player screen");
 Host<TimeOfDay>("TimeOfDay");
 Host<Terminal>("Terminal");
 Transform Point(string name, Vector3 at, string tag = "Untagged")
@@ -102,6 +102,7 @@ round.gameStats.allPlayerStats = round.allPlayerScripts.Select(_ => new PlayerSt
 network.localPlayerController = round.allPlayerScripts[0];
 var items = AssetBundle.LoadFromFile(Path.Combine(here, "hostassets"))!;
 round.playerBloodPrefab = items.LoadAsset<GameObject>("PlayerBlood");
+round.playerRagdolls.Add(items.LoadAsset<GameObject>("PlayerRagdoll"));
 round.allItemsList.itemsList.AddRange(new[] { "Flashlight", "Shovel", "ClownHorn", "LargeAxle" }.Select(n => items.LoadAsset<Item>(n)!));
 var flashlight = UnityEngine.Object.Instantiate(items.LoadAsset<Item>("Flashlight")!.spawnPrefab).GetComponent<FlashlightItem>();
 flashlight.NetworkObject.Spawn();
@@ -169,7 +170,8 @@ for (float now = 0f; now < seconds - 0.025f; now += 0.05f)
     if (Mathf.FloorToInt(now + 0.05f + 1e-3f) != Mathf.FloorToInt(now + 1e-3f))
         Console.WriteLine($"[{now + 0.05f:0}s] " + string.Join("; ", rm.SpawnedEnemies.Where(e => e).Select(e =>
             $"{e.enemyType.enemyName}#{e.thisEnemyIndex} state {e.currentBehaviourStateIndex}{(e.isEnemyDead ? " dead" : "")} at {e.transform.position}")
-            .Concat(round.allPlayerScripts.Select(p => $"{p.playerUsername} {p.health} HP{(p.isPlayerDead ? " dead (" + p.causeOfDeath + ")" : "")} at {p.transform.position}"))));
+            .Concat(round.allPlayerScripts.Select(p => $"{p.playerUsername} {p.health} HP{(p.isPlayerDead ? " dead (" + p.causeOfDeath + ")" : "")} at {p.transform.position}"))
+            .Concat(screen.color != Color.white ? new[] { "screen " + screen.color } : new string[0])));
 }
 round.inShipPhase = true;
 round.shipHasLanded = false;

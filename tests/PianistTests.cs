@@ -32,7 +32,7 @@ public class PianistTests
     }
 
     [Fact]
-    public void WatchedItEnragesChargesKillsAndRetreats()
+    public void WatchedItEnragesChargesKillsLabelsTheBodyAndRetreats()
     {
         var (creature, me) = Round();
         var pianist = (PianistAI)creature;
@@ -44,6 +44,7 @@ public class PianistTests
         Assert.True(me.isPlayerDead);
         Assert.Equal(CauseOfDeath.Strangulation, me.causeOfDeath);
         Engine.Run(1f);
+        Assert.StartsWith("Cause of death: ", me.deadBody.GetComponentInChildren<ScanNodeProperties>().subText);
         Assert.Equal((int)PianistAI.State.Retreat, pianist.currentBehaviourStateIndex);
     }
 

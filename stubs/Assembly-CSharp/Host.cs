@@ -171,7 +171,7 @@ namespace GameNetcodeStuff
 
         public void MakeCriticallyInjured(bool enable) => criticallyInjured = enable;
 
-        /// <summary>Marks the player dead and, when asked, lays a body with one body part where the player stood.</summary>
+        /// <summary>Marks the player dead and, when asked, lays a body with one body part and a scan node (headed with the player's name) where the player stood.</summary>
         public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0,
             Vector3 positionOffset = default, bool setOverrideDropItems = false)
         {
@@ -189,7 +189,9 @@ namespace GameNetcodeStuff
             var part = new GameObject("spine");
             part.transform.SetParent(body.transform, false);
             deadBody.bodyParts = new[] { part.AddComponent<Rigidbody>() };
-            StartOfRound.Instance.playerRagdolls.Add(body);
+            var scan = new GameObject("ScanNode");
+            scan.transform.SetParent(body.transform, false);
+            scan.AddComponent<ScanNodeProperties>().headerText = playerUsername;
         }
 
         public void AddBloodToBody() { }
@@ -455,6 +457,7 @@ public class WalkieTalkie : GrabbableObject
 }
 
 public class SpringManAI : EnemyAI { }
+public class SandSpiderAI : EnemyAI { }
 
 public class SteamValveHazard : NetworkBehaviour
 {

@@ -17,11 +17,24 @@ namespace UnityEngine
     {
         private readonly string[] lines;
         private Dictionary<string, Object>? assets;
+        /// <summary>Every bundle loaded, whose assets Resources.FindObjectsOfTypeAll also returns.</summary>
+        internal static readonly List<AssetBundle> loaded = new List<AssetBundle>();
 
         private AssetBundle(string[] lines) { this.lines = lines; }
 
-        public static AssetBundle? LoadFromFile(string path) =>
-            File.Exists(path) ? new AssetBundle(File.ReadAllLines(path)) { name = Path.GetFileName(path) } : null;
+        public static AssetBundle? LoadFromFile(string path)
+        {
+            if (!File.Exists(path)) return null;
+            var bundle = new AssetBundle(File.ReadAllLines(path)) { name = Path.GetFileName(path) };
+            loaded.Add(bundle);
+            return bundle;
+        }
+
+        internal IEnumerable<Object> Assets()
+        {
+            if (assets == null) Build();
+            return assets!.Values;
+        }
 
         public T? LoadAsset<T>(string name) where T : Object
         {

@@ -90,7 +90,9 @@ namespace UnityEngine
 
     public static class Resources
     {
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
+        /// <summary>Scene objects, inactive ones too, and the assets of loaded bundles.</summary>
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object =>
+            Object.FindObjectsOfType<T>(true).Concat(AssetBundle.loaded.SelectMany(b => b.Assets()).OfType<T>()).ToArray();
     }
 
     public class Texture : Object { public int width { get; set; } public int height { get; set; } }
