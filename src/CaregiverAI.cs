@@ -238,6 +238,8 @@ public class CaregiverAI : TTIMonsterAI
                 lastSeenPos = by.transform.position;
                 lastSeenTime = Time.time;
             }
+            // A hold that has not killed yet ends on every client before the rampage.
+            if (currentBehaviourStateIndex == (int)State.Hug && hugPhase < 2) { HugEndClientRpc(); hugVictim = null; }
             SetState(State.Rampage, "took damage");
         }
     }

@@ -1548,11 +1548,12 @@ namespace TrueTerrorInside
 
         public override void OnCollideWithPlayer(Collider other)
         {
-            // Kills only during the charge, outside test mode, and at most once a second. The kill
-            // happens on the peer where this collision runs, then server RPCs let the server start
-            // the retreat, the key head, fear and the death cause for all clients.
+            // Kills only during the charge (whose loop every client plays), outside test mode, and
+            // at most once a second. The kill happens on the peer where this collision runs, then
+            // server RPCs let the server start the retreat, the key head, fear and the death
+            // cause for all clients.
             base.OnCollideWithPlayer(other);
-            if (isEnemyDead || currentBehaviourStateIndex != (int)State.Enraged || !charging) return;
+            if (isEnemyDead || currentBehaviourStateIndex != (int)State.Enraged || !loopPlaying) return;
             if (TestMode.Value) return;
             if (timeSinceHitLocalPlayer < 1f) return;
             PlayerControllerB victim = MeetsStandardPlayerCollisionConditions(other, false, false);

@@ -121,6 +121,8 @@ namespace TrueTerrorInside
         /// for this client.
         /// </summary>
         bool? perceived;
+        /// <summary>Lights that PresenceGate switched off on hiding, switched back on on showing.</summary>
+        readonly List<Light> hiddenLights = new List<Light>();
 
         /// <summary>
         /// Wrapper that lets each slot's clip array be held as one element of a serialized array.
@@ -1095,7 +1097,8 @@ namespace TrueTerrorInside
             EnableEnemyMesh(now, false, false);
             foreach (var s in GetComponentsInChildren<AudioSource>(true)) s.mute = !now;
             foreach (var r in GetComponentsInChildren<ParticleSystemRenderer>(true)) r.enabled = now;
-            foreach (var l in GetComponentsInChildren<Light>(true)) l.enabled = now && l.enabled;
+            foreach (var l in GetComponentsInChildren<Light>(true)) if (!now && l.enabled) { l.enabled = false; hiddenLights.Add(l); }
+            if (now) { foreach (var l in hiddenLights) if (l != null) l.enabled = true; hiddenLights.Clear(); }
             Log("presence: " + (now ? "shown to" : "HIDDEN from") + " this client (" + (TTIPresence.InsidePos(transform.position) ? "creature inside" : "creature OUTSIDE") + ")");
         }
 

@@ -377,7 +377,7 @@ public class WickAI : TTIMonsterAI
             SetTarget(other, "search found a light: " + why);
             lastLitTime = Time.time;
             // This path skips TakeOffClientRpc; clients still show flying, because the fly bool is
-            // only cleared by LandClientRpc or the wrap.
+            // only cleared by LandClientRpc or the wrap, whose end sets it again.
             SetState((int)State.Hunting, "lit light while searching");
             return;
         }
@@ -570,17 +570,22 @@ public class WickAI : TTIMonsterAI
         EndHold(false);
         wrapVictimClient = null;
         SafeBool("wrap", false);
+        // Searching follows, which hovers.
+        SafeBool("fly", true);
+        SetLoop("flutter_loop", true);
     }
 
     /// <summary>
     /// Clears the client victim a second after the kill, so Update stops raising the model over the
-    /// ragdoll and the wrap bool drops together with it.
+    /// ragdoll and the wrap bool drops together with it; it takes to the air again for Searching.
     /// </summary>
     private IEnumerator OpenCocoonLater(float s)
     {
         yield return new WaitForSeconds(s);
         wrapVictimClient = null;
         SafeBool("wrap", false);
+        SafeBool("fly", true);
+        SetLoop("flutter_loop", true);
     }
 
     [ClientRpc]

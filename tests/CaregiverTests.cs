@@ -19,6 +19,17 @@ public class CaregiverTests
     }
 
     [Fact]
+    public void AHitDuringTheHugLetsTheVictimGo()
+    {
+        var (caregiver, me) = PianistTests.Round("Caregiver");
+        me.health = 10;
+        for (int i = 0; i < 180 * 20 && State(caregiver) != (int)CaregiverAI.State.Hug; i++) Engine.Tick(0.05f);
+        caregiver.HitEnemy(1, me);
+        Assert.Null(me.inAnimationWithEnemy);
+        Assert.Equal((int)CaregiverAI.State.Rampage, State(caregiver));
+    }
+
+    [Fact]
     public void AHealthyPlayerIsIgnoredUntilAHitStartsTheRampage()
     {
         var (caregiver, me) = PianistTests.Round("Caregiver");

@@ -32,6 +32,7 @@ public class WickTests
         Assert.True(me.isPlayerDead);
         Engine.Run(3f);
         Assert.Equal((int)WickAI.State.Searching, wick.currentBehaviourStateIndex);
+        Assert.Equal(true, wick.creatureAnimator.values["fly"]);
     }
 
     [Theory]
