@@ -1869,7 +1869,7 @@ namespace TrueTerrorInside
                     : "FLEE: no vent, roaming away");
             }
             // Doors open six times faster while fleeing. The multiplier goes back to 1 when it
-            // enters the vent.
+            // enters the vent or, with no vent, when it collects again.
             openDoorSpeedMultiplier = 6f;
             agent.speed = C.FleeSpeed.Value;
             if (vent == null)
@@ -1877,7 +1877,7 @@ namespace TrueTerrorInside
                 Roam(C.FleeSpeed.Value, true);
                 // With no vent it roams at flee speed until 12 s in the state, screech included,
                 // then collects again.
-                if (InState > 12f) Enter(State.Collect, "fled");
+                if (InState > 12f) { openDoorSpeedMultiplier = 1f; Enter(State.Collect, "fled"); }
                 return;
             }
             SetDestinationToPosition(vent.floorNode.position);

@@ -65,7 +65,7 @@ namespace TrueTerrorInside
                 // pivot.
                 if (Physics.Raycast(raw + Vector3.up * 0.5f, Vector3.down, out var fh, 4f, Mask, QueryTriggerInteraction.Ignore))
                     raw = fh.point;
-                Vector3 sp = Nav(raw, ClapClipSeconds);
+                Vector3 sp = Nav(raw, 1.2f);
                 // The third argument marks this spot as a doorway, as opposed to the corridor
                 // spots below.
                 why = WireSpotProblem(sp, side, true);
@@ -605,7 +605,7 @@ namespace TrueTerrorInside
                     if (!Alone(p, 15f)) { why = "target not alone (15 m)"; return false; }
                     return true;
                 case TauntKind.Flashlight:
-                    if (!Alone(p, StabLeanDeg)) { why = "target not alone (20 m)"; return false; }
+                    if (!Alone(p, 20f)) { why = "target not alone (20 m)"; return false; }
                     if (LitLight(p) == null) { why = "target has no light on"; return false; }
                     return true;
                 case TauntKind.Horn:
@@ -624,7 +624,7 @@ namespace TrueTerrorInside
         private PlayerControllerB FindFriend(PlayerControllerB p)
         {
             // It gives up when more than two players, the target included, are nearby.
-            if (PlayersNear(p.transform.position, StabLeanDeg) > 2) return null;   // target not alone
+            if (PlayersNear(p.transform.position, 20f) > 2) return null;   // target not alone
             foreach (var c in InsidePlayers())
             {
                 if (c == p) continue;

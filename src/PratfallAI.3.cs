@@ -241,7 +241,7 @@ public partial class PratfallAI : TTIMonsterAI
                         // Only nodes 9 to 16 m from the player pass: 12 m is kept, while 8 m and
                         // 17 m are rejected.
                         if (d < 9f || d > 16f) continue;
-                        if (!Los(p, c + Vector3.up * 0.7f, StabLeanDeg)) continue;
+                        if (!Los(p, c + Vector3.up * 0.7f, 20f)) continue;
                         if (ViewAngle(p, c) < 80f) continue; // off to the side or behind them
                         if (!HiddenFromAll(c, p)) continue; // covered from everyone else too
                         if (!SneakyPath(c, p, 7f, false)) continue; // an approach they won't see
@@ -261,11 +261,11 @@ public partial class PratfallAI : TTIMonsterAI
 
                 agent.speed = C.WalkSpeed.Value * 1.3f;
                 SetDestinationToPosition(spot);
-                if (Vector3.Distance(transform.position, spot) < ClapClipSeconds) // arrived
+                if (Vector3.Distance(transform.position, spot) < 1.2f) // arrived
                 {
                     // On arrival the line of sight is checked again at its chest. If it is gone,
                     // the sentinel is restored and the next tick searches again.
-                    if (!Los(p, Chest, StabLeanDeg))
+                    if (!Los(p, Chest, 20f))
                     {
                         spot = new Vector3(0f, -9999f, 0f); // lost the line: pick another spot
                         break;
@@ -531,7 +531,7 @@ public partial class PratfallAI : TTIMonsterAI
         // behind the friend.
         if (FLooks(Chest) && (!feared || InState > 0.6f))
         {
-            var damage = Mathf.RoundToInt(R(rng, C.EggDamageMin.Value, C.EggDamageMax.Value + 0.99f));
+            var damage = Mathf.FloorToInt(R(rng, C.EggDamageMin.Value, C.EggDamageMax.Value + 0.99f));
             Log($"EGG: {FName} turned and looked; explodes for {damage} (never fatal)");
             EggClientRpc(transform.position + Vector3.up * 0.4f, damage, C.EggKnockback.Value);
             Vanish("exploded like an egg", false);
@@ -593,6 +593,8 @@ public partial class PratfallAI : TTIMonsterAI
     {
         if (dummy != null)
         {
+            // The baked mesh is not part of the object, so it is freed on its own.
+            Object.Destroy(dummy.GetComponentInChildren<MeshFilter>().sharedMesh);
             Object.Destroy(dummy);
             dummy = null;
         }
@@ -638,7 +640,7 @@ public partial class PratfallAI : TTIMonsterAI
                     if (d < 10f || d > 16f) continue;
                     if (Vector3.Dot(p.transform.forward,
                             to.normalized) > -0.3f) continue; // well behind them
-                    if (!Los(p, c + Vector3.up * 0.6f, StabLeanDeg))
+                    if (!Los(p, c + Vector3.up * 0.6f, 20f))
                         continue; // in their line of sight once they turn
                     if (ViewAngle(p, c) < 100f) continue;
                     if (!HiddenFromAll(c, p)) continue; // covered from everyone else too

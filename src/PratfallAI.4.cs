@@ -184,7 +184,7 @@ namespace TrueTerrorInside
                     }
                     // Wire spots are searched at most every 0.3 s, using the target's current
                     // velocity to look 4 to 9 m ahead.
-                    if (targetVel.magnitude >= ClapClipSeconds && Time.time - wireSearchAt >= 0.3f)
+                    if (targetVel.magnitude >= 1.2f && Time.time - wireSearchAt >= 0.3f)
                     {
                         wireSearchAt = Time.time;
                         wireSpot = FindWireSpot(p, targetVel, 4f, 9f, out wireDir);

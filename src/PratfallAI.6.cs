@@ -107,7 +107,7 @@ public partial class PratfallAI : TTIMonsterAI
             // m/s.
             var v = (me.transform.position - prev) / Mathf.Max(Time.deltaTime, 0.001f); v.y = 0f;
             prev = me.transform.position;
-            bool moving = v.magnitude > ClapClipSeconds;
+            bool moving = v.magnitude > 1.2f;
             if (moving)
             {
                 // Echoes come every 0.33 s while sprinting and every 0.5 s otherwise.
@@ -152,13 +152,15 @@ public partial class PratfallAI : TTIMonsterAI
     {
         var p = PlayerById(playerId);
         if (p == null) return;
-        // If a flicker is already running, this call only moves flickerUntil and flickerOff, so
-        // one coroutine serves every call. Passing 0 seconds ends a running flicker, because it
-        // sets flickerUntil to now.
-        bool wasFlick = Time.time < flickerUntil;
+        // If a flicker is already running for this player, this call only moves flickerUntil and
+        // flickerOff, so one coroutine serves every call; one for another player ends the old
+        // flicker and starts its own. Passing 0 seconds ends a running flicker, because it sets
+        // flickerUntil to now.
+        bool wasFlick = Time.time < flickerUntil && flickerFor == p;
         flickerUntil = Time.time + seconds; flickerOff = off;
         if (seconds > 0f && !wasFlick)
         {
+            flickerFor = p;
             StartCoroutine(Flicker(p));
         }
     }
@@ -169,7 +171,7 @@ public partial class PratfallAI : TTIMonsterAI
         var fl = (p.currentlyHeldObjectServer as FlashlightItem) ?? (p.pocketedFlashlight as FlashlightItem);
         if (fl == null) yield break;
         Log("FLICKER " + p.playerUsername + "'s " + fl.itemProperties.itemName);
-        while (Time.time < flickerUntil)
+        while (Time.time < flickerUntil && flickerFor == p)
         {
             // The light is lit on a tick when Random.value beats off. With off at 0.7 it is lit
             // about 30% of the time, and each tick lasts 30–120 ms.
@@ -381,8 +383,9 @@ public partial class PratfallAI : TTIMonsterAI
 
     public override void OnDestroy()
     {
-        // The wire and the dummy are cleaned up before the base OnDestroy runs.
+        // The wire, the horn and the dummy are cleaned up before the base OnDestroy runs.
         if (wire != null) { Destroy(wire); }
+        if (held != null) DropHornClientRpcLocal();
         ClearDummy();
         base.OnDestroy();
     }

@@ -133,6 +133,7 @@ namespace TrueTerrorInside
         const float ClapAnimSpeed = 0.55f;         // clap animation pace multiplier
         const float ClapClipSeconds = 1.2f;        // clip length in seconds at speed 1, from the asset inspector
         private float flickerUntil, flickerOff;
+        private PlayerControllerB flickerFor;
         /// <summary>
         /// Returns null for every speed; OnStep below plays the step sounds itself.
         /// </summary>
@@ -430,8 +431,8 @@ namespace TrueTerrorInside
             if (HeadingForExit(p)) { rate *= C.MeterExitMult.Value; haste += " exit"; }
             // A full inventory means every item slot holds something.
             if (p.ItemSlots != null && p.ItemSlots.All(s => s != null)) { rate *= C.MeterFullInvMult.Value; haste += " fullinv"; }
-            // StabLeanDeg (20) is passed as the radius: no other inside player may be within 20 m.
-            if (Alone(p, StabLeanDeg)) { rate *= C.MeterAloneMult.Value; haste += " alone"; }   // far from every other player
+            // No other inside player may be within 20 m.
+            if (Alone(p, 20f)) { rate *= C.MeterAloneMult.Value; haste += " alone"; }   // far from every other player
             float before = meter;
             meter = Mathf.Min(1f, meter + rate);
             // Logs once each time the meter crosses a tenth, for example going from 0.29 to 0.31.

@@ -81,6 +81,7 @@ namespace TrueTerrorInside
             public ParticleSystemRenderMode mode0;
             public bool velOn0, noiseOn0;
             public ParticleSystem.MinMaxCurve vx0, vy0, vz0;
+            public ParticleSystemSimulationSpace velSpace0;
             /// <summary>
             /// Reused while labKind stays the same; an empty labKind means the system draws its mat
             /// (bundle or steam copy).
@@ -388,6 +389,7 @@ namespace TrueTerrorInside
                 vx0 = ps.velocityOverLifetime.x,
                 vy0 = ps.velocityOverLifetime.y,
                 vz0 = ps.velocityOverLifetime.z,
+                velSpace0 = ps.velocityOverLifetime.space,
                 noiseOn0 = ps.noise.enabled,
                 noiseStr = ps.noise.strength,
                 rateBase = ps.emission.rateOverTimeMultiplier,
@@ -747,6 +749,7 @@ namespace TrueTerrorInside
                     vel.x = s.vx0;
                     vel.y = s.vy0;
                     vel.z = s.vz0;
+                    vel.space = s.velSpace0;
                 }
                 noise.enabled = s.noiseOn0;
                 noise.strength = s.noiseStr;
@@ -830,6 +833,7 @@ namespace TrueTerrorInside
                     // one copy per system, rebuilt only when the material kind changes
                     if (s.labMat == null || s.labKind != kind)
                     {
+                        if (s.labMat != null) { owned.Remove(s.labMat); Destroy(s.labMat); }
                         s.labMat = new Material(src);
                         s.labMat.name = s.name + "_" + kind;
                         owned.Add(s.labMat);

@@ -76,6 +76,7 @@ namespace TrueTerrorInside
                 // second, so full darkness lifts in 1.5 seconds.
                 if (Time.time - deadSince > 1.2f) { target = 0f; rate = 1f / 1.5f; }
             }
+            else deadSince = -1f;
             alpha = Mathf.MoveTowards(alpha, target, rate * Time.deltaTime);
             Apply();
         }
