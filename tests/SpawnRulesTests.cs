@@ -13,6 +13,8 @@ public class SpawnRulesTests
     {
         Engine.Reset();
         Enemies.spawnableEnemies.Clear();
+        // The once-a-minute death report is kept per player id across rounds; the clock restarts here, so a new round forgets it.
+        ((System.Collections.IDictionary)typeof(TTIDeathCause).GetField("reportedAt", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!).Clear();
         string config = Path.Combine(Path.GetTempPath(), "tti-spawn-" + Path.GetRandomFileName());
         Directory.CreateDirectory(config);
         File.WriteAllText(Path.Combine(config, "TrueTerrorInside.cfg"), cfg);
