@@ -298,7 +298,7 @@ namespace TrueTerrorInside
             EndRush();
             // The sentinel height and nextHideCheck set to now make DoStalk choose a fresh hide
             // spot on its next tick.
-            hideSpot = new Vector3(0, -9999, 0);
+            hideSpot = NoSpot;
             nextHideCheck = Time.time;
             lastFreeze = Time.time;
             // staredUntil at now blocks a new stare for 4 s, because a stare needs staredUntil

@@ -144,7 +144,7 @@ namespace TrueTerrorInside
             if (Noisy.Value) Noisy.Value = false;
             if (NeedleOut.Value) NeedleOut.Value = false;
             taunt = TauntKind.None;
-            spot = new Vector3(0f, -9999f, 0f);
+            spot = NoSpot;
             // A kill look that is still active is cleared on every client with the values -1 and
             // 0.
             if (killLookMode != 0) KillLookClientRpc(-1, 0);
@@ -218,7 +218,7 @@ namespace TrueTerrorInside
             var scan = transform.Find("ScanNode");
             if (scan != null) foreach (var c in scan.GetComponents<Collider>()) c.enabled = show;
             var dot = transform.Find("MapDot");
-            if (dot != null) ((Component)dot).gameObject.SetActive(show);
+            if (dot != null) dot.gameObject.SetActive(show);
 
             // The echo source is left unmuted, so point sounds from SoundAtClientRpc still play
             // while she is hidden.

@@ -49,8 +49,8 @@ public partial class PratfallAI : TTIMonsterAI
     /// A y of -9999 marks "no position"; hideSpot and spot start equal to it.
     /// </summary>
     private static readonly Vector3 NoSpot = new(0f, -9999f, 0f);
-    private Vector3 hideSpot = new(0f, -9999f, 0f);
-    private Vector3 spot = new(0f, -9999f, 0f);
+    private Vector3 hideSpot = NoSpot;
+    private Vector3 spot = NoSpot;
     private float killEyeH = 2.3f;
     /// <summary>
     /// These timestamps start at -1, below any Time.time value.

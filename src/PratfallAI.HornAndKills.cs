@@ -145,7 +145,7 @@ namespace TrueTerrorInside
             rushDamage = 0f;
             // A height of -9999 marks the rush start point as unset, so DoKillRush chooses a fresh
             // one for this kill.
-            spot = new Vector3(0f, -9999f, 0f);
+            spot = NoSpot;
             Log("KILL begins on " + Who(p) + " (" + why + "): " + (tripKill ? "TRIP kill" : "RUSH kill"));
             FrillClientRpc(true, C.FearOnUnfold.Value);
             Enter(tripKill ? State.KillTrip : State.KillRush, why);

@@ -94,7 +94,7 @@ public partial class PratfallAI : TTIMonsterAI
             case TauntKind.Flashlight:
                 // The y of -9999 is a sentinel that TauntFlashlight reads as "no spot yet" (y
                 // below -9000), which forces its first search.
-                spot = new Vector3(0f, -9999f, 0f);
+                spot = NoSpot;
                 break;
             case TauntKind.Horn:
                 break;
@@ -267,7 +267,7 @@ public partial class PratfallAI : TTIMonsterAI
                     // the sentinel is restored and the next tick searches again.
                     if (!Los(p, Chest, 20f))
                     {
-                        spot = new Vector3(0f, -9999f, 0f); // lost the line: pick another spot
+                        spot = NoSpot; // lost the line: pick another spot
                         break;
                     }
 
