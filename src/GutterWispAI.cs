@@ -1699,7 +1699,7 @@ namespace TrueTerrorInside
 
             var pos = PathPos(t);
             // faces the victim until the haul, then the way it is moving
-            var dir = t < Sync.HaulStart || pathVictim == null ? (pathVictim != null ? (Vector3)pathVictim.transform.position : pos + transform.forward) - pos
+            var dir = t < Sync.HaulStart || pathVictim == null ? (pathVictim != null ? pathVictim.transform.position : pos + transform.forward) - pos
                                                                : PathPos(Mathf.Max(Sync.HaulStart, t - 0.25f)) - pos;
             dir.y = 0;
             // The turn eases at a rate of 12/s. Tiny directions leave the rotation unchanged.
@@ -1971,7 +1971,7 @@ namespace TrueTerrorInside
                 Log($"RESCUE: hit by {Who(by)} while under the floor: spits {Who(p)} ({p.health} HP) back up at the entry vent {V(spot)}");
                 if (vent != null && !vent.ventIsOpen) vent.OpenVentClientRpc();
                 agent.Warp(spot);
-                SpitClientRpc((int)p.playerClientId, spot, vent != null ? (Vector3)vent.transform.position : spot);
+                SpitClientRpc((int)p.playerClientId, spot, vent != null ? vent.transform.position : spot);
                 return;
             }
             Log($"RESCUE: hit by {Who(by)} in {st} phase {phase}, lets go of {Who(p)} ({p.health} HP)");
