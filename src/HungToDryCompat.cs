@@ -74,7 +74,7 @@ internal static class HungToDryCompat
         if (now)
         {
             if (!lastWrapped.ContainsKey(p.playerClientId)
-                && Plugin.Cfg.DebugLogging.Value == true)
+                && Plugin.Cfg.DebugLogging.Value)
                 Plugin.Logger.LogInfo($"[HungToDry] {p.playerUsername}#{p.playerClientId} is wrapped: every creature leaves them alone");
             // Restamping on every wrapped sighting makes the grace count from the last moment
             // wrapped, not the first.
@@ -88,7 +88,7 @@ internal static class HungToDryCompat
         // Reached on death, expiry or a future stamp; dropping the entry lets the next wrapped
         // sighting log again.
         lastWrapped.Remove(p.playerClientId);
-        if (Plugin.Cfg.DebugLogging.Value == true)
+        if (Plugin.Cfg.DebugLogging.Value)
             Plugin.Logger.LogInfo($"[HungToDry] {p.playerUsername}#{p.playerClientId} is no longer spared ({(p.isPlayerDead ? "dead" : $"freed {GraceSeconds:0} s ago")})");
         return false;
     }

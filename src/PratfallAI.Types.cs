@@ -17,7 +17,7 @@ public partial class PratfallAI : TTIMonsterAI
 		/// <summary>
 		/// Unlike the single constants above, this holds two values in one array.
 		/// </summary>
-		public static readonly float[] Claps = new float[2] { 0.3f, 0.9f };
+		public static readonly float[] Claps = { 0.3f, 0.9f };
 	}
 
 	/// <summary>
